@@ -3,13 +3,6 @@ using System.Collections.Generic;
 
 namespace AnonymousNet;
 
-public enum LegalBasis { None, CourtDecision, StatutoryNotice, ProsecutorRequest, RegulatorOrder, EmergencyProvision, IncompleteReferral }
-public enum CasePriority { None, Routine, Elevated, Urgent, Critical }
-public enum RegulatoryCaseStage { Intake, Clarification, LegalReview, TechnicalAnalysis, DecisionReady, Deployment, Verification, Remediation, Closed }
-public enum RestrictionMeasure { None, DnsName, HttpUrl, TlsHostname, IpPrefix, SearchDelisting }
-public enum TransportProfile { HttpDominant, TlsDominant, QuicDominant, Mixed, SearchIndex }
-public enum RegulatoryCapacity { Legal, Technical, OperatorIntegration, Monitoring, Appeals }
-
 public sealed class RegulatoryCase
 {
     public string Id { get; set; } = "";
