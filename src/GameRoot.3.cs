@@ -235,9 +235,9 @@ public partial class GameRoot : Node
             else if (_modal != null)
                 CloseModal();
             else if (_searchVisible)
-                SetSearchVisible(false, focusMap: false);
+                SetSearchVisible(false);
             else if (_drawerOpen)
-                SetRightDrawerOpen(false, focusMap: true);
+                SetRightDrawerOpen(false);
             else if (_started)
                 ShowPauseScreen();
             GetViewport().SetInputAsHandled();
@@ -265,10 +265,10 @@ public partial class GameRoot : Node
                     _network.SetSpeed(8);
                 break;
             case Key.F:
-                SetSearchVisible(true, focusField: true);
+                SetSearchVisible(true, focus: true);
                 break;
             case Key.Tab:
-                SetRightDrawerOpen(!_drawerOpen, focusMap: true);
+                SetRightDrawerOpen(!_drawerOpen);
                 break;
             default:
                 return;
@@ -293,14 +293,14 @@ public partial class GameRoot : Node
         {
             _network.SelectSettlement(index);
             _activeTab = PanelTab.Node;
-            SetRightDrawerOpen(true, focusMap: true);
+            SetRightDrawerOpen(true);
             MarkDirty();
         };
         _map.RouteSelected += routeId =>
         {
             _network.SelectRoute(routeId);
             _activeTab = PanelTab.Node;
-            SetRightDrawerOpen(true, focusMap: true);
+            SetRightDrawerOpen(true);
             MarkDirty();
         };
         AddChild(_map);
@@ -347,7 +347,7 @@ public partial class GameRoot : Node
         _rightDock.OffsetRight = -18;
         _rightDock.OffsetBottom = -18;
         _hud.AddChild(_rightDock);
-        SetRightDrawerOpen(false, focusMap: false);
+        SetRightDrawerOpen(false);
 
         BuildToast();
         ApplyObjectiveLayout();
@@ -402,7 +402,7 @@ public partial class GameRoot : Node
                     : $"Скорость ×{value} · {value switch { 1 => 2, 3 => 3, _ => 4 }}",
                 Disabled = value > _network.MaximumSpeed
             };
-            UiKit.SkinButton(button, emphasized: false, warning: false, compact: true);
+            UiKit.SkinButton(button, accent: false, danger: false, compact: true);
             button.CustomMinimumSize = new Vector2(44, 40);
             int captured = value;
             button.Pressed += () => _network.SetSpeed(captured);
@@ -420,7 +420,7 @@ public partial class GameRoot : Node
     {
         var column = new VBoxContainer();
         column.AddThemeConstantOverride("separation", 5);
-        foreach ((string icon, string tooltip, Action action) in new[] {
+        foreach ((string icon, string tooltip, Action action) in new (string, string, Action)[] {
             ("⌕", "Поиск населённого пункта · F", () => SetSearchVisible(!_searchVisible, true)),
             ("+", "Приблизить карту", () => _map.ZoomBy(1.35f)),
             ("−", "Отдалить карту", () => _map.ZoomBy(1f / 1.35f)),

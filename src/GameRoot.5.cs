@@ -210,8 +210,8 @@ namespace AnonymousNet
                 _network.Uptime,
                 _network.DropPercent,
                 _network.Reputation,
-                operational: _network.IsCommissioned,
-                edgeCacheCapable: false);
+                PassiveIntakeEnabled: _network.IsCommissioned,
+                IncidentsEnabled: false);
         }
 
         void BuildDefensePanel()

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Linq;
 using AnonymousNet;
+using SizeFlags = Godot.Control.SizeFlags;
 
 namespace AnonymousNet;
 

@@ -211,7 +211,7 @@ public partial class GameRoot : Node
         if (_network.HasWon)
         {
             _map.ResetView();
-            SetRightDrawerOpen(false, animate: true);
+            SetRightDrawerOpen(false);
             ShowToast("Федеральный контур", "Вся связанная сеть показана на карте.");
             return;
         }
@@ -221,7 +221,7 @@ public partial class GameRoot : Node
             objective.Kind is NetworkObjectiveKind.BuildActiveNode or NetworkObjectiveKind.BuildBackupServer)
         {
             _activeTab = PanelTab.Pipeline;
-            SetRightDrawerOpen(true, animate: true);
+            SetRightDrawerOpen(true);
             ShowToast("Цель открыта", "Нужное действие находится в панели «Поток».");
             return;
         }
@@ -241,13 +241,13 @@ public partial class GameRoot : Node
                 _network.SelectSettlement(expansionCandidate);
                 _map.FocusOnSettlement(expansionCandidate, ObjectiveFocusZoom);
                 _activeTab = PanelTab.Node;
-                SetRightDrawerOpen(true, animate: true);
+                SetRightDrawerOpen(true);
                 ShowToast("Кандидат показан", $"{DatabaseName(expansionCandidate)} · один из ближайших доступных пунктов.");
                 return;
             }
         }
         if ((!_network.OnboardingComplete && _network.OnboardingStep == 2) ||
-            objective.Kind == NetworkObjectiveKind.DispatchAuditor)
+            objective.Kind == NetworkObjectiveKind.UpgradeRoute)
         {
             NetworkRoute priorityRoute = _network.Routes.Where(value => value.Online)
                 .OrderByDescending(value => value.Utilization)
@@ -258,7 +258,7 @@ public partial class GameRoot : Node
                 _network.SelectRoute(priorityRoute.Id);
                 _map.FocusOnSettlement(priorityRoute.ToIndex, ObjectiveFocusZoom);
                 _activeTab = PanelTab.Node;
-                SetRightDrawerOpen(true, animate: true);
+                SetRightDrawerOpen(true);
                 ShowToast("Линия показана", "Её можно расширить в диспетчерской справа.");
                 return;
             }
@@ -273,13 +273,13 @@ public partial class GameRoot : Node
                 _network.SelectSettlement(ringAnchor);
                 _map.FocusOnSettlement(ringAnchor, ObjectiveFocusZoom);
                 _activeTab = PanelTab.Node;
-                SetRightDrawerOpen(true, animate: true);
+                SetRightDrawerOpen(true);
                 ShowToast("Начало кольца показано", "Справа нажмите «Проложить новую линию», затем выберите второй узел.");
                 return;
             }
         }
         _activeTab = PanelTab.Pipeline;
-        SetRightDrawerOpen(true, animate: true);
+        SetRightDrawerOpen(true);
     }
 
     private void RunSearch()
@@ -299,7 +299,7 @@ public partial class GameRoot : Node
             ShowToast("Поиск", $"Показано первое из {matches.Count} совпадений.");
         }
         _activeTab = PanelTab.Node;
-        SetRightDrawerOpen(true, animate: true);
+        SetRightDrawerOpen(true);
         MarkDirty();
     }
 }

@@ -45,7 +45,7 @@ public partial class GameRoot : Node
             _victoryDialogueActive = false;
             _victoryMenuActive = false;
             _activeTab = PanelTab.Pipeline;
-            SetRightDrawerOpen(false, playSound: true);
+            SetRightDrawerOpen(false);
             CloseModal();
         };
         content.AddChild(resume);
@@ -76,7 +76,7 @@ public partial class GameRoot : Node
         _victoryDialogueActive = false;
         _victoryMenuActive = false;
         _activeTab = PanelTab.Pipeline;
-        SetRightDrawerOpen(false, playSound: true);
+        SetRightDrawerOpen(false);
         CloseModal();
         StartOpeningNovel();
     }
@@ -287,7 +287,7 @@ public partial class GameRoot : Node
         _introTyping = false;
         CloseModal();
         _hud.Visible = true;
-        SetRightDrawerOpen(true, playSound: true);
+        SetRightDrawerOpen(true);
         MarkDirty();
     }
 
@@ -437,7 +437,7 @@ public partial class GameRoot : Node
                     CloseModal();
                 }),
                 new ModalAction("НОВАЯ ИГРА", false, StartFreshGame)
-            ]);
+            ], string.Empty);
     }
 
     private void ShowStoryDialogue(string speaker, string text, string footer)
@@ -555,7 +555,7 @@ public partial class GameRoot : Node
 
             CloseModal();
             _hud.Visible = hudWasVisible;
-            SetRightDrawerOpen(true, playSound: true);
+            SetRightDrawerOpen(true);
             onClosed();
         };
         input.GuiInput += @event =>

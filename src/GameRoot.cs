@@ -142,7 +142,7 @@ public partial class GameRoot : Node
                 commandLineArguments.Contains("--qa-journal", StringComparer.Ordinal) ||
                 commandLineArguments.Contains("--qa-network", StringComparer.Ordinal) ||
                 commandLineArguments.Contains("--qa-route-plan", StringComparer.Ordinal))
-                SetRightDrawerOpen(true, animate: false);
+                SetRightDrawerOpen(true);
             if (commandLineArguments.Contains("--qa-save-smoke", StringComparer.Ordinal))
             {
                 var routeSaveExitCode = RunRouteSaveSmoke();
@@ -218,13 +218,13 @@ public partial class GameRoot : Node
         if (!simulation.OnboardingComplete)
         {
             var bestCost = long.MaxValue;
-            var bestRoute = (From: 0, To: 0, Kind: RouteKind.CopperLastMile, Cost: 0L);
+            var bestRoute = (From: 0, To: 0, Kind: RouteKind.FiberMainline, Cost: 0L);
             var indices = simulation.Nodes.Keys.ToArray();
             foreach (var from in indices)
             {
                 foreach (var to in indices.Where(value => value > from))
                 {
-                    if (simulation.Routes.Any(route => Matches(route, from, to))) continue;
+                    if (simulation.HasRouteBetween(from, to)) continue;
                     foreach (var kind in Enum.GetValues<RouteKind>())
                     {
                         if (simulation.HasRouteKind(from, to, kind)) continue;

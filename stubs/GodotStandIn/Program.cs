@@ -1,7 +1,37 @@
 // Stand-in for the Godot engine: the host, which does the engine's part of starting the game.
+using System;
+
 namespace Godot;
 
 public static class Program
 {
-    public static int Main(string[] args) => 0;
+    /// <summary>Godot's command line: engine options (--path DIR, --quit-after N) before "--", the game's after it.</summary>
+    public static int Main(string[] args)
+    {
+        int split = Array.IndexOf(args, "--");
+        string[] engine = split < 0 ? args : args[..split];
+        StandIn.UserArgs = split < 0 ? Array.Empty<string>() : args[(split + 1)..];
+        int quitAfter = 0;
+        for (int i = 0; i < engine.Length; i++)
+        {
+            if (engine[i] == "--path" && i + 1 < engine.Length)
+                StandIn.ResourceRoot = engine[++i];
+            else if (engine[i] == "--quit-after" && i + 1 < engine.Length && int.TryParse(engine[i + 1], out quitAfter))
+                i++;
+            else
+            {
+                Console.Error.WriteLine($"Unknown or incomplete engine option: {engine[i]}");
+                return 1;
+            }
+        }
+
+        Type? gameRoot = Type.GetType("AnonymousNet.GameRoot");
+        if (gameRoot == null)
+        {
+            Console.Error.WriteLine("AnonymousNet.GameRoot is not compiled in.");
+            return 1;
+        }
+        System.IO.Directory.CreateDirectory(StandIn.UserDataDir);
+        return new SceneTree().Run((Node)Activator.CreateInstance(gameRoot)!, quitAfter);
+    }
 }

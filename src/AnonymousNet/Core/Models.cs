@@ -199,7 +199,11 @@ public enum NetworkObjectiveKind
     ExpandNetwork,
     VerifiedFlow,
     DeliverPackets,
-    Bootstrap
+    Bootstrap,
+    SupportedNodes,
+    PhysicalHop,
+    BuildActiveNode,
+    BuildBackupServer
 }
 
 /// <summary>Formal administrative lifecycle of an incoming simulated case.</summary>

@@ -22,6 +22,13 @@ public static class UiKit
     public static readonly Color Blue = new("#79aeda");
     private const float TypographyScale = 1.2f;
 
+    /// <summary>Colour for a 0..1 badness: Cyan when fine, through Amber, to Red.</summary>
+    public static Color Heat(float t)
+    {
+        t = Mathf.Clamp(t, 0f, 1f);
+        return t < 0.5f ? Cyan.Lerp(Amber, t * 2f) : Amber.Lerp(Red, t * 2f - 1f);
+    }
+
     public static StyleBoxFlat Box(Color? background = null, Color? border = null, int radius = 7, int width = 1, float padding = 12)
     {
         var style = new StyleBoxFlat

@@ -969,6 +969,62 @@ public override void _Process(double delta)
         }
     }
 
+    private void DrawSettlements()
+    {
+        if (_database is null || _simulation is null)
+            return;
+
+        // Markers back-to-front: _visible is sorted so installed and high-priority settlements end on top.
+        foreach (int index in _visible)
+        {
+            GeoSettlement settlement = _database.Settlements[index];
+            Vector2 position = WorldToScreen(settlement.Position);
+            if (!IsOnScreen(position, MarkerCullMargin))
+                continue;
+            InstalledNode? node = _simulation.Nodes.GetValueOrDefault(index);
+            DefenseNodeState? threat = _simulation.Defense.GetNodeState(index);
+            float radius = GetSettlementRadius(settlement, node);
+            bool suggested = node is null && _suggestedExpansion.Contains(index);
+            Color color = threat?.Compromise >= 0.5f ? UiKit.Threat
+                : threat?.Isolated == true ? UiKit.Amber
+                : node is not null ? node.Online ? UiKit.Cyan : UiKit.Red
+                : suggested ? UiKit.Amber : UiKit.Muted;
+            if (suggested)
+                DrawCircle(position, radius + 3f, new Color(UiKit.Amber, 0.22f));
+            DrawCircle(position, radius, color);
+            if (index == _selectedIndex || index == _hoveredIndex)
+                DrawCircle(position, radius + 4f, index == _selectedIndex ? UiKit.Text : UiKit.Cyan,
+                    filled: false, width: 1.5f, antialiased: true);
+        }
+
+        // Labels by priority where they find free room; the selected label is drawn last, active, on top.
+        _occupiedLabelAreas.Clear();
+        LabelCandidate? selectedLabel = null;
+        foreach (int index in _labelOrder)
+        {
+            GeoSettlement settlement = _database.Settlements[index];
+            Vector2 position = WorldToScreen(settlement.Position);
+            if (!IsOnScreen(position, 0f))
+                continue;
+            InstalledNode? node = _simulation.Nodes.GetValueOrDefault(index);
+            if (index == _selectedIndex)
+            {
+                selectedLabel = new LabelCandidate(settlement, position, node);
+                _occupiedLabelAreas.Add(GetSettlementLabelRect(settlement, position, true, node));
+                continue;
+            }
+            if (!ShouldLabel(settlement, node is not null))
+                continue;
+            Rect2 area = GetSettlementLabelRect(settlement, position, false, node);
+            if (!IsLabelAreaFree(area, _occupiedLabelAreas))
+                continue;
+            _occupiedLabelAreas.Add(area);
+            DrawSettlementLabel(settlement, position, false, node);
+        }
+        if (selectedLabel is LabelCandidate label)
+            DrawSettlementLabel(label.Settlement, label.Position, true, label.Node);
+    }
+
     private long LabelPriority(int settlementIndex, InstalledNode? node)
     {
         GeoSettlement settlement = _database!.Settlements[settlementIndex];
@@ -1074,7 +1130,7 @@ public override void _Process(double delta)
                         : node is null || node.Online ? UiKit.Muted : UiKit.Red;
                 DrawString(font, baseline + new Vector2(0, 15), secondary,
                     HorizontalAlignment.Left, -1, 12,
-                    color: detailColor);
+                    modulate: detailColor);
             }
         }
         else
@@ -1085,11 +1141,11 @@ public override void _Process(double delta)
             }
             DrawString(font, baseline + Vector2.One, primary,
                    HorizontalAlignment.Left, -1, fontSize,
-                   color: new Color(UiKit.Background, 0.9f));
+                   modulate: new Color(UiKit.Background, 0.9f));
         }
 
         DrawString(font, baseline, primary, HorizontalAlignment.Left, -1, fontSize,
-            color: active ? UiKit.Text :
+            modulate: active ? UiKit.Text :
             node is null ? new Color(UiKit.Text, 0.62f) :
                 new Color(UiKit.Text, 0.82f));
     }

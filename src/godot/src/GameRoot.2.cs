@@ -45,7 +45,7 @@ public partial class GameRoot
                 $"{NetworkSimulation.FormatFlow(capacity)}"
         ));
         box.AddChild(BoundScoreRow(
-            () => $"Загрузка {pressure * 100.0:0}% · запас {(stage.BufferCapacity - stage.BufferOccupancy):0.#}",
+            () => $"Загрузка {pressure * 100.0:0}% · запас {(capacity - stage.ArrivalRateEma):0.#}",
             () => (float)(Math.Clamp(pressure, 0.0, 1.0) * 100.0),
             pressure > 1.0
                 ? UiKit.Red
@@ -68,10 +68,10 @@ public partial class GameRoot
         UiKit.SkinButton(
             expand,
             _network.Pipeline.Bottleneck.Kind == stage.Kind,
-            architecture: true
+            compact: true
         );
         var capturedKind = stage.Kind;
-        expand.Pressed += () => _network.ImprovePipelineStage(capturedKind);
+        expand.Pressed += () => _network.BuyPipelineStage(capturedKind);
         BindButtonState(expand, () =>
             _network.Budget < _network.Pipeline.GetStageUpgradeCost(stage.Kind)
         );
@@ -93,7 +93,7 @@ public partial class GameRoot
                 ? IncrementalSimulation.GetAutomationTierName(stage.AutomationTier)
                 : "Кратное ускорение требует денег и подтверждённой выборки."
         };
-        UiKit.SkinButton(automation, false, architecture: true);
+        UiKit.SkinButton(automation, false, compact: true);
         automation.Pressed += () => _network.BuyPipelineAutomation(
             stage.Kind
         );
@@ -168,7 +168,7 @@ public partial class GameRoot
                 Text = $"{choice.Title} · {choice.Consequence}",
                 TooltipText = choice.Description
             };
-            UiKit.SkinButton(button, primary: i == 0, architecture: true);
+            UiKit.SkinButton(button, accent: i == 0, compact: true);
             int captured = i;
             button.Pressed += () =>
                 _network.ResolvePipelineIncident(captured);
@@ -227,7 +227,7 @@ public partial class GameRoot
                     : _network.MandateAdvanceBlockReason,
                 Disabled = !_network.CanAdvanceMandate
             };
-            UiKit.SkinButton(advance, primary: _network.CanAdvanceMandate);
+            UiKit.SkinButton(advance, accent: _network.CanAdvanceMandate);
             advance.Pressed += () => _network.AdvanceMandate();
             BindButtonState(advance, () =>
                 !_network.CanAdvanceMandate
@@ -318,7 +318,7 @@ public partial class GameRoot
                 CustomMinimumSize = new Vector2(68.0F, 40.0F),
                 TooltipText = RegulatoryDisplay.GetStageName(item.Stage)
             };
-            UiKit.SkinButton(button, current, architecture: true);
+            UiKit.SkinButton(button, current, compact: true);
             button.AddThemeFontSizeOverride("font_size", 10);
             var capturedId = item.Id;
             button.Pressed += () =>
@@ -351,7 +351,7 @@ public partial class GameRoot
         header.AddChild(id);
         header.AddChild(Tag(
             RegulatoryDisplay.GetPriorityName(selected.Priority),
-            selected.Priority >= CasePriority.Expedite
+            selected.Priority >= CasePriority.Urgent
                 ? UiKit.Amber
                 : UiKit.Blue
         ));
