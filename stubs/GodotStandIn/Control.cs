@@ -1,23 +1,21 @@
 // Stand-in for the Godot engine: Control and the widgets the game builds. Properties are plain state; no layout
 // is computed, except that a control anchored FullRect under a non-Control parent takes the viewport's size.
 using System;
-using System.Collections.Generic;
 
 namespace Godot;
 
 public partial class Control : CanvasItem
 {
-    public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
+    public enum SizeFlags : long { Fill = 1, ExpandFill = 3, ShrinkCenter = 4 }
     public enum MouseFilterEnum : long { Stop = 0, Pass = 1, Ignore = 2 }
-    public enum FocusModeEnum : long { None = 0, Click = 1, All = 2 }
-    public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
-    public enum LayoutPresetMode : long { Minsize = 0, KeepWidth = 1, KeepHeight = 2, KeepSize = 3 }
+    public enum FocusModeEnum : long { None = 0, All = 2 }
+    public enum GrowDirection : long { Begin = 0, End = 1 }
+    public enum LayoutPresetMode : long { Minsize = 0 }
     public enum CursorShape : long { Arrow = 0, PointingHand = 2, Drag = 6 }
     public enum LayoutPreset : long
     {
-        TopLeft = 0, TopRight = 1, BottomLeft = 2, BottomRight = 3, CenterLeft = 4, CenterTop = 5, CenterRight = 6,
-        CenterBottom = 7, Center = 8, LeftWide = 9, TopWide = 10, RightWide = 11, BottomWide = 12, VcenterWide = 13,
-        HcenterWide = 14, FullRect = 15,
+        TopLeft = 0, BottomLeft = 2, CenterLeft = 4, CenterTop = 5, Center = 8, TopWide = 10, RightWide = 11,
+        BottomWide = 12, FullRect = 15,
     }
 
     public const long NotificationResized = 40;
@@ -31,6 +29,7 @@ public partial class Control : CanvasItem
     }
 
     private Vector2 _size;
+    private Vector2 _notifiedSize;
     private Vector2 _customMinimumSize;
     private LayoutPreset? _anchors;
     private float _offsetLeft, _offsetTop, _offsetRight, _offsetBottom;
@@ -39,17 +38,14 @@ public partial class Control : CanvasItem
 
     public Vector2 Position { get; set; }
 
-    /// <summary>Never below CustomMinimumSize; a change sends NotificationResized and asks for a redraw.</summary>
+    /// <summary>Never below CustomMinimumSize. In the tree, a change sends NotificationResized and asks for a redraw.</summary>
     public Vector2 Size
     {
         get => _size;
         set
         {
-            var size = new Vector2(Math.Max(value.X, _customMinimumSize.X), Math.Max(value.Y, _customMinimumSize.Y));
-            if (size == _size) return;
-            _size = size;
-            _Notification((int)NotificationResized);
-            QueueRedraw();
+            _size = new Vector2(Math.Max(value.X, _customMinimumSize.X), Math.Max(value.Y, _customMinimumSize.Y));
+            NotifyResized();
         }
     }
 
@@ -105,10 +101,7 @@ public partial class Control : CanvasItem
         if (IsInsideTree() && GetViewport().FocusOwner == this) GetViewport().FocusOwner = null;
     }
 
-    public void AcceptEvent()
-    {
-        if (IsInsideTree()) GetViewport().SetInputAsHandled();
-    }
+    public void AcceptEvent() { }
 
     // Theme overrides only change looks, which the stand-in does not render.
     public void AddThemeColorOverride(StringName name, Color color) { }
@@ -120,6 +113,15 @@ public partial class Control : CanvasItem
     {
         base.OnEnteredTree();
         ApplyRootLayout();
+        NotifyResized();
+    }
+
+    private void NotifyResized()
+    {
+        if (!IsInsideTree() || _size == _notifiedSize) return;
+        _notifiedSize = _size;
+        _Notification((int)NotificationResized);
+        QueueRedraw();
     }
 
     internal override bool RaiseSignal(string signal, Variant[] args)
@@ -161,7 +163,7 @@ public partial class GridContainer : Container
 
 public partial class ScrollContainer : Container
 {
-    public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2, ShowNever = 3, Reserve = 4 }
+    public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2 }
 
     public int ScrollVertical { get; set; }
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
@@ -259,8 +261,8 @@ public partial class ColorRect : Control
 
 public partial class TextureRect : Control
 {
-    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1, FitWidth = 2, FitWidthProportional = 3, FitHeight = 4, FitHeightProportional = 5 }
-    public enum StretchModeEnum : long { Scale = 0, Tile = 1, Keep = 2, KeepCentered = 3, KeepAspect = 4, KeepAspectCentered = 5, KeepAspectCovered = 6 }
+    public enum ExpandModeEnum : long { KeepSize = 0 }
+    public enum StretchModeEnum : long { Keep = 2, KeepAspectCentered = 5 }
 
     public TextureRect() => MouseFilter = MouseFilterEnum.Pass;
 
@@ -275,16 +277,16 @@ public partial class Separator : Control
 }
 public partial class HSeparator : Separator { }
 
-public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2, Fill = 3 }
-public enum VerticalAlignment : long { Top = 0, Center = 1, Bottom = 2, Fill = 3 }
+public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2 }
+public enum VerticalAlignment : long { Top = 0, Center = 1 }
 
 public partial class TextServer : RefCounted
 {
     internal TextServer() { }
 
-    public enum AutowrapMode : long { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
-    public enum OverrunBehavior : long { NoTrimming = 0, TrimChar = 1, TrimWord = 2, TrimEllipsis = 3, TrimWordEllipsis = 4 }
+    public enum AutowrapMode : long { Off = 0, WordSmart = 3 }
+    public enum OverrunBehavior : long { NoTrimming = 0, TrimEllipsis = 3 }
     [Flags] public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2 }
-    public enum Direction : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
-    public enum Orientation : long { Horizontal = 0, Vertical = 1 }
+    public enum Direction : long { Auto = 0 }
+    public enum Orientation : long { Horizontal = 0 }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Godot engine: base objects and engine services (GD, OS, ProjectSettings, FileAccess, RandomNumberGenerator).
 using System;
 using System.IO;
-using System.Linq;
 
 namespace Godot;
 
@@ -62,7 +61,7 @@ public static class ProjectSettings
 
 public class FileAccess : RefCounted
 {
-    public enum ModeFlags : long { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
+    public enum ModeFlags : long { Read = 1 }
 
     private static Error _openError;
     private byte[] _bytes = Array.Empty<byte>();
@@ -71,10 +70,9 @@ public class FileAccess : RefCounted
 
     private FileAccess() { }
 
-    /// <summary>Read mode only (the callers read); null when the file cannot be opened, as Godot.</summary>
+    /// <summary>Reads the whole file (the callers only read); null when it cannot be opened, as Godot.</summary>
     public static FileAccess Open(string path, ModeFlags flags)
     {
-        if (flags != ModeFlags.Read) throw new NotSupportedException("The stand-in opens files for reading only.");
         string physical = StandIn.GlobalizePath(path);
         if (!File.Exists(physical))
         {

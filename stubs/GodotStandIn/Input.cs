@@ -44,7 +44,7 @@ public enum Key : long
     Escape = 4194305, Tab = 4194306, Enter = 4194309, F11 = 4194342,
 }
 
-public enum MouseButton : long { None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5 }
+public enum MouseButton : long { None = 0, Left = 1, Middle = 3, WheelUp = 4, WheelDown = 5 }
 
 public static class Input
 {

@@ -1,6 +1,5 @@
 // Stand-in for the Godot engine: maths value types (Mathf, Vector2, Vector2I, Rect2, Color, Colors).
 using System;
-using System.IO;
 using System.Linq;
 
 namespace Godot;
@@ -128,7 +127,7 @@ public struct Rect2 : IEquatable<Rect2>
     public override readonly bool Equals(object? obj) => obj is Rect2 other && Equals(other);
     public readonly bool Equals(Rect2 other) => _position == other._position && _size == other._size;
     public override readonly int GetHashCode() => HashCode.Combine(_position, _size);
-    public override readonly string ToString() => $"{_position}, {_size}";
+    public override readonly string ToString() => $"[P: {_position}, S: {_size}]";
 }
 
 public struct Color : IEquatable<Color>

@@ -1,15 +1,12 @@
 // Stand-in for the Godot engine: the node tree (Node, SceneTree, Viewport, Window, CanvasItem) and call helpers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Godot;
 
 public partial class Node : GodotObject
 {
-    public enum InternalMode : long { Disabled = 0, Front = 1, Back = 2 }
-
-    public const long NotificationReady = 13;
+    public enum InternalMode : long { Disabled = 0 }
 
     public new class SignalName : GodotObject.SignalName { }
 
@@ -24,7 +21,6 @@ public partial class Node : GodotObject
     internal bool ProcessEnabled =>
         _processSet ?? GetType().GetMethod(nameof(_Process), new[] { typeof(double) })!.DeclaringType != typeof(Node);
 
-    public virtual void _EnterTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
     public virtual void _ExitTree() { }
@@ -106,7 +102,6 @@ public partial class Node : GodotObject
     internal void PropagateEnterTree(SceneTree tree)
     {
         _tree = tree;
-        _EnterTree();
         OnEnteredTree();
         foreach (Node child in _children.ToArray()) child.PropagateEnterTree(tree);
     }
@@ -212,10 +207,10 @@ public partial class Viewport : Node
 {
     internal Viewport() { }
 
-    private bool _inputHandled;
     internal Control? FocusOwner { get; set; }
 
-    public void SetInputAsHandled() => _inputHandled = true;
+    // Input comes only from direct calls, so there is no event propagation to stop.
+    public void SetInputAsHandled() { }
 
     public Control GuiGetFocusOwner() => FocusOwner is { Freed: false } focus && focus.IsInsideTree() ? focus : null!;
 }
@@ -289,22 +284,21 @@ public partial class CanvasItem : Node
 
 public readonly partial struct Callable
 {
-    private readonly Delegate _delegate;
+    private readonly Action _action;
 
-    private Callable(Delegate @delegate) => _delegate = @delegate;
+    private Callable(Action action) => _action = action;
 
     public static Callable From(Action action) => new(action);
-    public static Callable From<TResult>(Func<TResult> func) => new(func);
+    public static Callable From<TResult>(Func<TResult> func) => new(() => func());
 
     /// <summary>Runs in the deferred-call phase of the current frame.</summary>
     public void CallDeferred(params Variant[] args)
     {
-        Delegate target = _delegate;
-        if (SceneTree.Current is { } tree) tree.Defer(() => target.DynamicInvoke());
-        else target.DynamicInvoke();
+        if (SceneTree.Current is { } tree) tree.Defer(_action);
+        else _action();
     }
 
-    internal void Call() => _delegate.DynamicInvoke();
+    internal void Call() => _action();
 }
 
 public sealed class StringName

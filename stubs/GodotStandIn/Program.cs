@@ -15,7 +15,14 @@ public static class Program
         for (int i = 0; i < engine.Length; i++)
         {
             if (engine[i] == "--path" && i + 1 < engine.Length)
-                StandIn.ResourceRoot = engine[++i];
+            {
+                if (!System.IO.File.Exists(System.IO.Path.Combine(engine[++i], "project.godot")))
+                {
+                    Console.Error.WriteLine($"Invalid project path specified: \"{engine[i]}\", aborting.");
+                    return 1;
+                }
+                StandIn.ResourceRoot = engine[i];
+            }
             else if (engine[i] == "--quit-after" && i + 1 < engine.Length && int.TryParse(engine[i + 1], out quitAfter))
                 i++;
             else
@@ -25,13 +32,7 @@ public static class Program
             }
         }
 
-        Type? gameRoot = Type.GetType("AnonymousNet.GameRoot");
-        if (gameRoot == null)
-        {
-            Console.Error.WriteLine("AnonymousNet.GameRoot is not compiled in.");
-            return 1;
-        }
         System.IO.Directory.CreateDirectory(StandIn.UserDataDir);
-        return new SceneTree().Run((Node)Activator.CreateInstance(gameRoot)!, quitAfter);
+        return new SceneTree().Run(new AnonymousNet.GameRoot(), quitAfter);
     }
 }

@@ -101,7 +101,7 @@ public static partial class GD
 
 public static class DisplayServer
 {
-    public enum WindowMode : long { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3, ExclusiveFullscreen = 4 }
+    public enum WindowMode : long { Windowed = 0, Fullscreen = 3, ExclusiveFullscreen = 4 }
 
     private static WindowMode _mode;
 

@@ -1,7 +1,6 @@
 // Stand-in for the Godot engine: the stand-in's own settings (res:// root, user:// folder, game arguments), for the host and tests.
 using System;
 using System.IO;
-using System.Linq;
 
 namespace Godot;
 
@@ -14,15 +13,15 @@ public static class StandIn
     private static string? _userDataDir;
 
     /// <summary>Folder that res:// maps to: set by the host's --path or by tests; else the nearest folder
-    /// holding project.godot, searching upward from the current directory.</summary>
+    /// holding project.godot, searching upward from the current directory. Set null to search again.</summary>
     public static string ResourceRoot
     {
         get => _resourceRoot ??= FindProjectRoot(Directory.GetCurrentDirectory()) ?? Directory.GetCurrentDirectory();
-        set => _resourceRoot = Path.GetFullPath(value);
+        set => _resourceRoot = value == null ? null : Path.GetFullPath(value);
     }
 
     /// <summary>Folder that user:// maps to. Unless set, $XDG_DATA_HOME/godot/app_userdata/&lt;project name&gt;
-    /// (XDG_DATA_HOME defaults to ~/.local/share), read again at each use.</summary>
+    /// (XDG_DATA_HOME defaults to ~/.local/share), read again at each use. Set null to go back to that.</summary>
     public static string UserDataDir
     {
         get => _userDataDir ?? Path.Combine(DataHome(), "godot", "app_userdata", SafeDirName(ProjectName()));
@@ -77,16 +76,14 @@ public static class StandIn
         return name;
     }
 
-    /// <summary>Runs up to <paramref name="frames"/> frames (process, tweens, deferred calls, draws, frees); stops
-    /// after the frame in which Quit was called, and then finishes the tree. Returns the frames run.</summary>
+    /// <summary>Runs up to <paramref name="frames"/> frames (process, tweens, deferred calls, draws, frees), none once
+    /// Quit was called (in _Ready or in a frame); after Quit it finishes the tree. Returns the frames run.</summary>
     public static int Step(this SceneTree tree, int frames = 1, double delta = FrameDelta)
     {
         int run = 0;
-        for (; run < frames && !tree.Finished; run++)
-        {
+        for (; run < frames && !tree.Finished && !tree.QuitCode.HasValue; run++)
             tree.RunFrame(delta);
-            if (tree.QuitCode.HasValue) tree.Finish();
-        }
+        if (tree.QuitCode.HasValue) tree.Finish();
         return run;
     }
 
@@ -112,9 +109,7 @@ public static class StandIn
     public static int Run(this SceneTree tree, Node main, int quitAfter = 0)
     {
         tree.Root.AddChild(main);
-        if (tree.QuitCode.HasValue) tree.Finish();
-        for (int frames = 0; !tree.Finished && (quitAfter <= 0 || frames < quitAfter); frames++)
-            tree.Step();
+        tree.Step(quitAfter > 0 ? quitAfter : int.MaxValue);
         tree.Finish();
         return tree.QuitCode ?? 0;
     }

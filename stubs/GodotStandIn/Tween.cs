@@ -7,7 +7,7 @@ namespace Godot;
 public partial class Tween : RefCounted
 {
     public enum TransitionType : long { Linear = 0, Sine = 1 }
-    public enum EaseType : long { In = 0, Out = 1, InOut = 2 }
+    public enum EaseType : long { Out = 1, InOut = 2 }
 
     private readonly Node _bound;
     private readonly List<List<Tweener>> _steps = new();
@@ -151,7 +151,6 @@ public partial class PropertyTweener : Tweener
 
     private double Eased(double t) => _trans == Tween.TransitionType.Linear ? t : _ease switch
     {
-        Tween.EaseType.In => 1 - Math.Cos(t * Math.PI / 2),
         Tween.EaseType.Out => Math.Sin(t * Math.PI / 2),
         _ => (1 - Math.Cos(t * Math.PI)) / 2,
     };
