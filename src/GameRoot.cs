@@ -190,11 +190,13 @@ public partial class GameRoot : Node
     private static void CompleteOpeningForSmoke(NetworkSimulation simulation)
     {
         RunCommissioningForSmoke(simulation);
-        if (simulation.Budget != 12000 || simulation.MaximumSpeed != 3)
+        if (simulation.Budget != NetworkSimulation.InitialBudget + 10000 || simulation.MaximumSpeed != 3)
             throw new InvalidOperationException("commissioning reward or speed unlock is incorrect");
         var afterCommissioning = simulation.Budget;
         if (simulation.RunCommissioningStep() || simulation.Budget != afterCommissioning)
             throw new InvalidOperationException("commissioning reward can be repeated");
+        for (var wait = 0; wait < 2000 && simulation.Budget < simulation.Pipeline.GetStageUpgradeCost(simulation.Pipeline.Bottleneck.Kind); wait++)
+            simulation.Advance(1.0);
         if (!simulation.BuyPipelineStage(simulation.Pipeline.Bottleneck.Kind))
             throw new InvalidOperationException("opening bottleneck upgrade failed");
         while (simulation.Nodes.Count < 3)
