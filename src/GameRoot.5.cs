@@ -140,6 +140,7 @@ namespace AnonymousNet
                 hash.Add(_network.SelectedIndex);
                 hash.Add(_network.SelectedRouteId);
                 hash.Add(_network.RouteAnchorIndex);
+                hash.Add(_removeNodeArmedIndex);
                 hash.Add(_network.Nodes.Count);
                 hash.Add(_network.IsCommissioned);
                 hash.Add(_network.CommissioningStep);
