@@ -12,7 +12,7 @@ namespace AnonymousNet.Tests;
 public class GameCollection { }
 
 /// <summary>Starts GameRoot as the host does (scene tree, root window, frames at 60 per second), with user:// in a
-/// temporary XDG_DATA_HOME, and plays it the way a player does: buttons, keys, clicks.</summary>
+/// temporary XDG_DATA_HOME and a seeded simulation, and plays it the way a player does: buttons, keys, clicks.</summary>
 internal sealed class GameHarness : IDisposable
 {
     private readonly string _dataHome = Directory.CreateTempSubdirectory("anonnet-").FullName;
@@ -26,6 +26,8 @@ internal sealed class GameHarness : IDisposable
         StandIn.UserArgs = userArgs;
         Directory.CreateDirectory(StandIn.UserDataDir);
         Tree.Root.AddChild(Game);
+        ((RandomNumberGenerator)typeof(NetworkSimulation).GetField("_rng", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .GetValue(Network)!).Seed = 20261210;
         Step();
     }
 
