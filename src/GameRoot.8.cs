@@ -553,6 +553,7 @@ public partial class GameRoot : Node
                 return;
             }
 
+            _characterDialogueActive = false;
             CloseModal();
             _hud.Visible = hudWasVisible;
             SetRightDrawerOpen(true);
