@@ -59,10 +59,59 @@ internal sealed class GameHarness : IDisposable
         Step();
     }
 
+    /// <summary>The visible, enabled button whose text (often a title over a detail line) starts with the prefix.</summary>
+    public Button? Starting(string prefix) =>
+        All<Button>().FirstOrDefault(button => button.IsVisibleInTree() && !button.Disabled &&
+                                               button.Text.Trim().StartsWith(prefix, StringComparison.Ordinal));
+
+    /// <summary>Presses that button, then lets ten frames run so the right panel (refreshed at most every 0.12 s) is rebuilt.</summary>
+    public void PressStarting(string prefix)
+    {
+        var button = Starting(prefix) ?? throw new InvalidOperationException($"no enabled button «{prefix}…» among: " +
+            string.Join(" | ", All<Button>().Where(value => value.IsVisibleInTree()).Select(value => $"{value.Text}{(value.Disabled ? " (off)" : "")}")));
+        button.EmitSignal(BaseButton.SignalName.Pressed);
+        Step(10);
+    }
+
     public void Key(Key key)
     {
         Game._UnhandledKeyInput(new InputEventKey { Pressed = true, Keycode = key });
         Step();
+    }
+
+    /// <summary>The one visible text field (the search or the rename field).</summary>
+    public LineEdit Edit() => All<LineEdit>().Single(edit => edit.IsVisibleInTree());
+
+    /// <summary>Types into the visible text field and presses Enter there.</summary>
+    public void Submit(string text)
+    {
+        var edit = Edit();
+        edit.Text = text;
+        edit.EmitSignal(LineEdit.SignalName.TextSubmitted, text);
+        Step(10);
+    }
+
+    /// <summary>A new game from the start screen, with the opening intro read through by Enter.</summary>
+    public GameHarness NewGame()
+    {
+        Press("НОВАЯ ИГРА");
+        for (int press = 0; press < 40 && Field<bool>("_introActive"); press++) Key(Godot.Key.Enter);
+        if (Field<bool>("_introActive")) throw new InvalidOperationException("the intro did not end");
+        Step(10);
+        return this;
+    }
+
+    /// <summary>Finished commissioning (job 10), other jobs' state, through GameRoot's own QA fixture.</summary>
+    public GameHarness Commission() => Qa("RunCommissioningForSmoke");
+
+    /// <summary>The finished opening (jobs 10, 11, 15-17: three nodes and the first ring) through GameRoot's own QA fixture.</summary>
+    public GameHarness CompleteOpening() => Qa("CompleteOpeningForSmoke");
+
+    private GameHarness Qa(string fixture)
+    {
+        typeof(GameRoot).GetMethod(fixture, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { Network });
+        Step(10);
+        return this;
     }
 
     public IEnumerable<string> Texts() =>

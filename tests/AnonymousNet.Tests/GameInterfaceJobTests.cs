@@ -19,7 +19,7 @@ public class GameInterfaceJobTests
         try
         {
             int day;
-            using (var first = Play())
+            using (var first = new GameHarness().NewGame())
             {
                 for (int hour = 0; hour < 120; hour++) first.Network.Advance(1.0);
                 day = first.Network.Day;
@@ -76,7 +76,7 @@ public class GameInterfaceJobTests
         Assert.Contains("Как играть", game.Texts());
         game.Press("Понятно");
         Assert.Single(game.Buttons("НОВАЯ ИГРА"));
-        Begin(game);
+        game.NewGame();
         game.Key(Key.Escape);
         Assert.False(game.Field<bool>("_drawerOpen"));
         game.Key(Key.Escape);
@@ -97,7 +97,7 @@ public class GameInterfaceJobTests
     [Fact]
     public void SpeedButtonsAndKeysAreCappedByTheUnlockedMaximum()
     {
-        using var game = Play();
+        using var game = new GameHarness().NewGame();
         var network = game.Network;
         game.Press("Ⅱ");
         Assert.Equal(0, network.Speed);
@@ -110,7 +110,7 @@ public class GameInterfaceJobTests
         game.Key(Key.Key3);
         Assert.Equal(1, network.Speed);
         Assert.True(game.Buttons("×3").Single().Disabled);
-        Qa(game, "RunCommissioningForSmoke");
+        game.Commission();
         game.Press("×3");
         Assert.Equal(3, network.Speed);
         game.Key(Key.Key4);
@@ -125,8 +125,8 @@ public class GameInterfaceJobTests
     [Fact]
     public void TheMapZoomsResetsAndSelectsMarkersAndRoutesByClick()
     {
-        using var game = Play();
-        Qa(game, "CompleteOpeningForSmoke");
+        using var game = new GameHarness().NewGame();
+        game.CompleteOpening();
         var network = game.Network;
         var map = game.Field<NetworkMapView>("_map");
         game.Press("◎");
@@ -159,18 +159,18 @@ public class GameInterfaceJobTests
     [Fact]
     public void SearchSelectsTheFirstMatchAndAnUnknownNameShowsTheToast()
     {
-        using var game = Play();
+        using var game = new GameHarness().NewGame();
         var network = game.Network;
         game.Key(Key.F);
-        var search = game.All<LineEdit>().Single(edit => edit.IsVisibleInTree());
+        var search = game.Edit();
         Assert.Same(search, game.Game.GetViewport().GuiGetFocusOwner());
-        Submit(game, search, "москва");
+        game.Submit("москва");
         int moscow = network.Database.FindByName("Москва")[0];
         Assert.Equal(moscow, network.SelectedIndex);
         Assert.False(search.IsVisibleInTree());
         Assert.Contains("ДИСПЕТЧЕРСКАЯ СЕТИ", game.Texts());
         game.Press("⌕");
-        Submit(game, search, "Нетакогоградаск");
+        game.Submit("Нетакогоградаск");
         Assert.Contains("Поиск", game.Texts());
         Assert.Equal(moscow, network.SelectedIndex);
     }
@@ -178,13 +178,13 @@ public class GameInterfaceJobTests
     [Fact]
     public void TheObjectiveStripFocusesTheObjectiveAndCollapses()
     {
-        using var game = Play();
+        using var game = new GameHarness().NewGame();
         var network = game.Network;
         game.Key(Key.Tab);
         game.Press("ОТКРЫТЬ");
         Assert.Contains("КОНВЕЙЕР ПОТОКА", game.Texts());
         Assert.Contains("Цель открыта", game.Texts());
-        Qa(game, "RunCommissioningForSmoke");
+        game.Commission();
         for (int hour = 0; hour < 2000 && !network.BuyPipelineStage(network.Pipeline.Bottleneck.Kind); hour++)
             network.Advance(1.0);
         game.Step(10);
@@ -201,8 +201,8 @@ public class GameInterfaceJobTests
     [Fact]
     public void AlertBadgesOpenWhatTheyPointAt()
     {
-        using var game = Play();
-        Qa(game, "CompleteOpeningForSmoke");
+        using var game = new GameHarness().NewGame();
+        game.CompleteOpening();
         var network = game.Network;
         var route = network.Routes.First();
         route.Condition = 40f;
@@ -230,7 +230,7 @@ public class GameInterfaceJobTests
     [Fact]
     public void SideTabsOpenTheirPanelsAndTabOrEscCloseTheDrawer()
     {
-        using var game = Play();
+        using var game = new GameHarness().NewGame();
         Assert.True(game.Buttons("РОСТ").Single().Disabled);
         foreach ((string tab, string title, string content) in new[] {
                      ("СЕТЬ", "ДИСПЕТЧЕРСКАЯ СЕТИ", "ВЫБРАННЫЙ НАСЕЛЁННЫЙ ПУНКТ"), ("СЕРВИС", "СЕРВИС СЕТИ", "МАССОВЫЕ ОПЕРАЦИИ"),
@@ -247,7 +247,7 @@ public class GameInterfaceJobTests
         Assert.Contains("КОНВЕЙЕР ПОТОКА", game.Texts());
         game.Key(Key.Escape);
         Assert.DoesNotContain("КОНВЕЙЕР ПОТОКА", game.Texts());
-        Qa(game, "CompleteOpeningForSmoke");
+        game.CompleteOpening();
         game.Press("РОСТ");
         game.Step(10);
         Assert.Contains("РАЗВИТИЕ КОНТУРА", game.Texts());
@@ -255,29 +255,6 @@ public class GameInterfaceJobTests
     }
 
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-
-    /// <summary>A new game from the start screen, with the opening intro read through by Enter.</summary>
-    private static GameHarness Play()
-    {
-        var game = new GameHarness();
-        Begin(game);
-        return game;
-    }
-
-    private static void Begin(GameHarness game)
-    {
-        game.Press("НОВАЯ ИГРА");
-        for (int press = 0; press < 20 && game.Field<bool>("_introActive"); press++) game.Key(Key.Enter);
-        game.Step(10);
-    }
-
-    /// <summary>Reaches state that is other jobs' path with GameRoot's own QA fixtures (RunCommissioningForSmoke,
-    /// CompleteOpeningForSmoke) on the game's simulation.</summary>
-    private static void Qa(GameHarness game, string fixture)
-    {
-        typeof(GameRoot).GetMethod(fixture, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { game.Network });
-        game.Step(10);
-    }
 
     private static Vector2 Screen(NetworkMapView map, Vector2 world) =>
         (Vector2)typeof(NetworkMapView).GetMethod("WorldToScreen", Private)!.Invoke(map, new object[] { world })!;
@@ -294,12 +271,5 @@ public class GameInterfaceJobTests
         control.SendGuiInput(new InputEventMouseButton { ButtonIndex = wheel, Pressed = true, Position = at });
         control.SendGuiInput(new InputEventMouseButton { ButtonIndex = wheel, Pressed = false, Position = at });
         game.Step();
-    }
-
-    private static void Submit(GameHarness game, LineEdit edit, string text)
-    {
-        edit.Text = text;
-        edit.EmitSignal(LineEdit.SignalName.TextSubmitted, text);
-        game.Step(10);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Godot;
 using Xunit;
@@ -12,7 +11,7 @@ public class GameNetworkJobTests
     [Fact]
     public void CommissioningRunsThreeStepsThenUnlocksSpeedThree()
     {
-        using var game = Start();
+        using var game = new GameHarness().NewGame();
         var network = game.Network;
         Assert.True(game.Buttons("×3").Single().Disabled);
         var steps = new[] { "КАЛИБРОВАТЬ ПРИЁМНИК", "ПРОВЕРИТЬ ТЕСТОВЫЙ МАРШРУТ", "ПЕРЕДАТЬ РАСПИСАНИЕ АВТОМАТИКЕ" };
@@ -22,14 +21,14 @@ public class GameNetworkJobTests
             Assert.Equal(step + 1, network.CommissioningStep);
         }
         Assert.True(network.IsCommissioned);
-        PressStart(game, "×3");
+        game.PressStarting("×3");
         Assert.Equal(3, network.Speed);
     }
 
     [Fact]
     public void WideningTheBottleneckCompletesOnboardingStepOne()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         AwaitPress(game, "УВЕЛИЧИТЬ МОЩНОСТЬ");
         Assert.Equal(1, network.Pipeline.Stages.Sum(stage => stage.Level));
@@ -39,7 +38,7 @@ public class GameNetworkJobTests
     [Fact]
     public void AutomatingAStageRaisesItsTier()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         Grow(network, 1);
         game.Step(10);
@@ -50,23 +49,23 @@ public class GameNetworkJobTests
     [Fact]
     public void FlowRuleButtonsSetPolicyAndQueueDiscipline()
     {
-        using var game = Opened();
+        using var game = new GameHarness().NewGame().CompleteOpening();
         var pipeline = game.Network.Pipeline;
-        PressStart(game, "Осторожная");
+        game.PressStarting("Осторожная");
         Assert.Equal(PolicyProfile.Precise, pipeline.Policy);
-        PressStart(game, "Пакетная");
+        game.PressStarting("Пакетная");
         Assert.Equal(QueueDiscipline.Batch, pipeline.Discipline);
     }
 
     [Fact]
     public void MandateAdvancesAndTheStandardsAuditResetsThePipeline()
     {
-        using var game = Opened();
+        using var game = new GameHarness().NewGame().CompleteOpening();
         var network = game.Network;
         for (var hour = 0; hour < 20_000 && !network.CanAdvanceMandate; hour++) network.Advance(1.0);
         game.Step(10);
         var budget = network.Budget;
-        PressStart(game, "РАСШИРИТЬ МАСШТАБ");
+        game.PressStarting("РАСШИРИТЬ МАСШТАБ");
         Assert.Equal(1, network.Pipeline.MandateLevel);
         Assert.True(network.Budget >= budget + 280_000);
 
@@ -75,8 +74,8 @@ public class GameNetworkJobTests
         save.RevisionVerified = 600_000;
         foreach (var stage in save.Stages) { stage.Quality = 0.9; stage.Queue = 0; }
         network.Pipeline.ImportSave(save);
-        PressStart(game, "РОСТ");
-        PressStart(game, "Принять новую редакцию");
+        game.PressStarting("РОСТ");
+        game.PressStarting("Принять новую редакцию");
         Assert.True(network.Pipeline.Standards >= 1);
         Assert.Equal(0, network.Pipeline.MandateLevel);
     }
@@ -84,13 +83,13 @@ public class GameNetworkJobTests
     [Fact]
     public void GrowingAFrontierSettlementConnectsIt()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         Grow(network, 1);
         var target = network.GetSuggestedExpansionIndices(1)[0];
         var parent = network.GetExpansionParentIndex(target);
         network.SelectSettlement(target);
-        PressStart(game, "СЕТЬ");
+        game.PressStarting("СЕТЬ");
         AwaitPress(game, "Вырастить узел");
         Assert.True(network.Nodes.ContainsKey(target));
         Assert.True(network.HasRouteBetween(target, parent));
@@ -99,12 +98,12 @@ public class GameNetworkJobTests
     [Fact]
     public void RouteUpgradesAndRepairsIncludingTheFreeEmergencyRestore()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         Grow(network, 2);
         var route = network.Routes.Single();
         network.SelectRoute(route.Id);
-        PressStart(game, "СЕТЬ");
+        game.PressStarting("СЕТЬ");
         route.Online = false;
         route.Condition = 0f;
         while (network.Budget >= network.GetRouteRepairCost(route))
@@ -124,18 +123,18 @@ public class GameNetworkJobTests
     [Fact]
     public void PlannedRouteClosesTheFirstRingAndAPlanCanBeCancelled()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         Grow(network, 3);
         var (from, to) = MissingPair(network);
         network.SelectSettlement(from);
-        PressStart(game, "СЕТЬ");
-        PressStart(game, "Проложить новую линию отсюда");
+        game.PressStarting("СЕТЬ");
+        game.PressStarting("Проложить новую линию отсюда");
         Assert.Equal(from, network.RouteAnchorIndex);
-        PressStart(game, "Отменить проект");
+        game.PressStarting("Отменить проект");
         Assert.Equal(-1, network.RouteAnchorIndex);
 
-        PressStart(game, "Проложить новую линию отсюда");
+        game.PressStarting("Проложить новую линию отсюда");
         network.SelectSettlement(to);
         game.Step(10);
         AwaitPress(game, "ПОСТРОИТЬ СЕТЕВУЮ ЛИНИЮ");
@@ -147,13 +146,13 @@ public class GameNetworkJobTests
     [Fact]
     public void NodeUpgradesRelayCacheRepairAndTwoPressDecommission()
     {
-        using var game = Commissioned();
+        using var game = new GameHarness().NewGame().Commission();
         var network = game.Network;
         Grow(network, 3);
         var index = network.Nodes.Keys.First(key => network.Routes.Count(r => r.FromIndex == key || r.ToIndex == key) == 1);
         var node = network.Nodes[index];
         network.SelectSettlement(index);
-        PressStart(game, "СЕТЬ");
+        game.PressStarting("СЕТЬ");
         AwaitPress(game, "Расширить канал до ур.2");
         Assert.Equal(2, node.Level);
         AwaitPress(game, "Установить региональный коллектор");
@@ -165,35 +164,13 @@ public class GameNetworkJobTests
         Assert.Equal(100f, node.Condition);
 
         game.Key(Key.Space);
-        PressStart(game, "Снять узел");
+        game.PressStarting("Снять узел");
         Assert.True(network.Nodes.ContainsKey(index));
         var budget = network.Budget;
         var refund = network.GetNodeRemovalRefund(index);
-        PressStart(game, "ПОДТВЕРДИТЬ ДЕМОНТАЖ");
+        game.PressStarting("ПОДТВЕРДИТЬ ДЕМОНТАЖ");
         Assert.False(network.Nodes.ContainsKey(index));
         Assert.True(network.Budget >= budget + refund);
-    }
-
-    /// <summary>New game from the start screen, through the opening intro (Space), to the drawer on ПОТОК.</summary>
-    private static GameHarness Start()
-    {
-        var game = new GameHarness();
-        PressStart(game, "НОВАЯ ИГРА");
-        for (var i = 0; i < 40 && game.Field<bool>("_introActive"); i++) game.Key(Key.Space);
-        Assert.False(game.Field<bool>("_introActive"));
-        game.Step(10);
-        return game;
-    }
-
-    /// <summary>Commissioning (job 10) through the simulation's public calls, as the game's QA runs it.</summary>
-    private static GameHarness Commissioned()
-    {
-        var game = Start();
-        var network = game.Network;
-        while (!network.IsCommissioned)
-            if (!network.RunCommissioningStep()) network.Advance(1.0);
-        game.Step(10);
-        return game;
     }
 
     /// <summary>The opening's own steps (jobs 11, 15, 16) through public calls, up to <paramref name="nodes"/> nodes.</summary>
@@ -213,22 +190,6 @@ public class GameNetworkJobTests
         }
     }
 
-    /// <summary>The finished opening (jobs 10, 11, 15-17) through public calls: three nodes and the first ring.</summary>
-    private static GameHarness Opened()
-    {
-        var game = Commissioned();
-        var network = game.Network;
-        Grow(network, 3);
-        var (from, to) = MissingPair(network);
-        network.SelectSettlement(from);
-        network.BeginRoutePlanning();
-        network.SelectSettlement(to);
-        while (!network.BuildPlannedRoute(RouteKind.FiberMainline)) network.Advance(1.0);
-        Assert.True(network.OnboardingComplete);
-        game.Step(10);
-        return game;
-    }
-
     private static (int From, int To) MissingPair(NetworkSimulation network)
     {
         var nodes = network.Nodes.Keys.ToArray();
@@ -236,27 +197,14 @@ public class GameNetworkJobTests
             .OrderBy(pair => network.GetRouteBuildCost(pair.from, pair.to, RouteKind.FiberMainline)).First();
     }
 
-    /// <summary>Presses the visible, enabled button whose text starts with <paramref name="prefix"/>, then lets the panel refresh.</summary>
-    private static void PressStart(GameHarness game, string prefix)
-    {
-        var button = Find(game, prefix) ?? throw new InvalidOperationException($"no enabled button «{prefix}…» among: " +
-                         string.Join(" | ", game.All<Button>().Where(value => value.IsVisibleInTree()).Select(value => $"{value.Text}{(value.Disabled ? " (off)" : "")}")));
-        button.EmitSignal(BaseButton.SignalName.Pressed);
-        game.Step(10);
-    }
-
     /// <summary>Lets game time pass (frames, and hours of simulation when <paramref name="advance"/>) until the button is enabled, then presses it.</summary>
     private static void AwaitPress(GameHarness game, string prefix, bool advance = true)
     {
-        for (var wait = 0; wait < 1000 && Find(game, prefix) == null; wait++)
+        for (var wait = 0; wait < 1000 && game.Starting(prefix) == null; wait++)
         {
             for (var hour = 0; advance && hour < 24; hour++) game.Network.Advance(1.0);
             game.Step(10);
         }
-        PressStart(game, prefix);
+        game.PressStarting(prefix);
     }
-
-    private static Button? Find(GameHarness game, string prefix) =>
-        game.All<Button>().FirstOrDefault(button => button.IsVisibleInTree() && !button.Disabled &&
-                                                    button.Text.Trim().StartsWith(prefix, StringComparison.Ordinal));
 }
