@@ -37,8 +37,6 @@ public enum Error : long
 {
     Ok = 0,
     Unavailable = 2,
-    FileNotFound = 7,
-    FileCantOpen = 12,
 }
 
 public static partial class GD
@@ -63,10 +61,7 @@ public class FileAccess : RefCounted
 {
     public enum ModeFlags : long { Read = 1 }
 
-    private static Error _openError;
     private byte[] _bytes = Array.Empty<byte>();
-    private int _position;
-    private bool _eof;
 
     private FileAccess() { }
 
@@ -74,69 +69,24 @@ public class FileAccess : RefCounted
     public static FileAccess Open(string path, ModeFlags flags)
     {
         string physical = StandIn.GlobalizePath(path);
-        if (!File.Exists(physical))
-        {
-            _openError = Error.FileNotFound;
-            return null!;
-        }
         try
         {
-            var file = new FileAccess { _bytes = File.ReadAllBytes(physical) };
-            _openError = Error.Ok;
-            return file;
+            return new FileAccess { _bytes = File.ReadAllBytes(physical) };
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            _openError = Error.FileCantOpen;
             return null!;
         }
     }
 
-    public static Error GetOpenError() => _openError;
-
     public static bool FileExists(string path) => File.Exists(StandIn.GlobalizePath(path));
 
-    /// <summary>The whole file as UTF-8 text, whatever the read position.</summary>
+    /// <summary>The whole file as UTF-8 text.</summary>
     public string GetAsText(bool skipCr = false)
     {
-        string text = Decode(0, _bytes.Length);
+        int start = _bytes.Length >= 3 && _bytes[0] == 0xEF && _bytes[1] == 0xBB && _bytes[2] == 0xBF ? 3 : 0;
+        string text = System.Text.Encoding.UTF8.GetString(_bytes, start, _bytes.Length - start);
         return skipCr ? text.Replace("\r", "") : text;
-    }
-
-    /// <summary>The next line without '\n' or '\r'; the end is reached once a read goes past the last byte.</summary>
-    public string GetLine()
-    {
-        if (_position >= _bytes.Length)
-        {
-            _eof = true;
-            return "";
-        }
-        int start = _position;
-        int end = Array.IndexOf(_bytes, (byte)'\n', start);
-        if (end < 0)
-        {
-            end = _bytes.Length;
-            _eof = true;
-        }
-        _position = Math.Min(end + 1, _bytes.Length);
-        return Decode(start, end - start).Replace("\r", "");
-    }
-
-    public bool EofReached() => _eof;
-
-    public void Close()
-    {
-        _bytes = Array.Empty<byte>();
-        _position = 0;
-    }
-
-    protected override void Dispose(bool disposing) => Close();
-
-    private string Decode(int start, int count)
-    {
-        if (start == 0 && count >= 3 && _bytes[0] == 0xEF && _bytes[1] == 0xBB && _bytes[2] == 0xBF)
-            (start, count) = (3, count - 3);
-        return System.Text.Encoding.UTF8.GetString(_bytes, start, count);
     }
 }
 

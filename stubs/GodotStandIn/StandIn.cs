@@ -87,9 +87,6 @@ public static class StandIn
         return run;
     }
 
-    /// <summary>Whether GetTree().Quit was called.</summary>
-    public static bool QuitRequested(this SceneTree tree) => tree.QuitCode.HasValue;
-
     /// <summary>The code given to Quit, or null.</summary>
     public static int? ExitCode(this SceneTree tree) => tree.QuitCode;
 
