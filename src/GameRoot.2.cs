@@ -53,7 +53,7 @@ public partial class GameRoot : Node
             if (openingPressure is < 0.18f or > 0.65f)
             {
                 throw new InvalidOperationException(
-                    $"opening route pressure is outside the playable band: {openingPressure * ObjectiveFocusZoom:0.0}%");
+                    $"opening route pressure is outside the playable band: {openingPressure * 100f:0.0}%");
             }
             if (!_network.AutoExpansionEnabled)
             {

@@ -69,8 +69,8 @@ namespace AnonymousNet
             _objectiveReward.Text = (_network.HasWon ? "СЕТЬ ГОТОВА" : objective.Reward > 0 ? "+" + NetworkSimulation.FormatNumber(objective.Reward) + " ₽" : _network.OnboardingComplete ? "АВТОРОСТ" : "пусковой этап") + "\nрейтинг " + NetworkSimulation.FormatNumber(_network.BroadcastAudience);
             _objectiveAction.Text = !_network.IsCommissioned || (!_network.OnboardingComplete && _network.OnboardingStep == 0) || objective.Kind == NetworkObjectiveKind.SupportedNodes || objective.Kind == NetworkObjectiveKind.PhysicalHop ? "ОТКРЫТЬ" : "ПОКАЗАТЬ";
 
-            _coverageLabel.AddThemeColorOverride("font_color", _network.Coverage >= 99.5f ? UiKit.Green : UiKit.Heat(Mathf.Clamp(_network.Coverage / ObjectiveFocusZoom, 0, 1)));
-            _uptimeLabel.AddThemeColorOverride("font_color", _network.Uptime >= 97 ? UiKit.Green : UiKit.Heat(Mathf.Clamp((ObjectiveFocusZoom - _network.Uptime) / 25, 0, 1)));
+            _coverageLabel.AddThemeColorOverride("font_color", _network.Coverage >= 99.5f ? UiKit.Green : UiKit.Heat(Mathf.Clamp(_network.Coverage / 100f, 0, 1)));
+            _uptimeLabel.AddThemeColorOverride("font_color", _network.Uptime >= 97 ? UiKit.Green : UiKit.Heat(Mathf.Clamp((100f - _network.Uptime) / 25, 0, 1)));
 
             RefreshAlertButtons();
             foreach (var pair in _speedButtons)

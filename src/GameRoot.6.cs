@@ -156,8 +156,8 @@ public partial class GameRoot : Node
 
         BuildRoutePlanner(node);
 
-        _rightContent.AddChild(BoundScoreRow(() => "Нагрузка", () => node.Load * ObjectiveFocusZoom, UiKit.Heat(node.Load)));
-        _rightContent.AddChild(BoundScoreRow(() => "Состояние", () => node.Condition, UiKit.Heat(1f - node.Condition / ObjectiveFocusZoom)));
+        _rightContent.AddChild(BoundScoreRow(() => "Нагрузка", () => node.Load * 100f, UiKit.Heat(node.Load)));
+        _rightContent.AddChild(BoundScoreRow(() => "Состояние", () => node.Condition, UiKit.Heat(1f - node.Condition / 100f)));
         _rightContent.AddChild(BoundFactRow("Пропускная способность", () => NetworkSimulation.FormatRate(_network.GetNodeCapacity(node))));
         _rightContent.AddChild(BoundFactRow("Входящий спрос", () => NetworkSimulation.FormatRate(_network.GetNodeDemand(node))));
         _rightContent.AddChild(UiKit.Separator());
@@ -228,7 +228,7 @@ public partial class GameRoot : Node
             BindButtonState(
                 button,
                 () => false,
-                () => $"{DatabaseName(otherIndex)}  ·  {NetworkSimulation.RouteKindShortName(route.Kind)}\n{(route.Online ? $"{route.Utilization * ObjectiveFocusZoom:0}% · {NetworkSimulation.FormatRate(route.FlowRate)}" : "ХОД ЗАКРЫТ · ТРЕБУЕТСЯ РЕМОНТ")}");
+                () => $"{DatabaseName(otherIndex)}  ·  {NetworkSimulation.RouteKindShortName(route.Kind)}\n{(route.Online ? $"{route.Utilization * 100f:0}% · {NetworkSimulation.FormatRate(route.FlowRate)}" : "ХОД ЗАКРЫТ · ТРЕБУЕТСЯ РЕМОНТ")}");
             long routeId = route.Id;
             button.Pressed += () => _network.SelectRoute(routeId);
             _rightContent.AddChild(button);
@@ -261,7 +261,7 @@ public partial class GameRoot : Node
             optimize,
             () => !_network.HasNetworkOverload,
             () => _network.HasNetworkOverload
-                ? $"Снять перегрузки\nпик {_network.MaximumRouteUtilization * ObjectiveFocusZoom:0}% · резерв сохраняется"
+                ? $"Снять перегрузки\nпик {_network.MaximumRouteUtilization * 100f:0}% · резерв сохраняется"
                 : "Снять перегрузки\nзапас мощности достаточен");
         optimize.TooltipText = "Автоматически расширяет только узлы и линии с загрузкой от 82%, пока не достигнут безопасный уровень или денежный резерв.";
         optimize.Pressed += () => _network.OptimizeNetworkOverloads();

@@ -53,8 +53,8 @@ public partial class GameRoot
         facts.AddChild(FactRow("Базовый износ", $"{NetworkSimulation.RouteKindBaseWear(route.Kind):0.00}%/сут"));
         facts.AddChild(BoundFactRow("Резерв сети", () => $"{_network.RedundancyCount} колец"));
         _rightContent.AddChild(UiKit.Card(facts, online ? UiKit.Cyan : UiKit.Red, 9));
-        _rightContent.AddChild(BoundScoreRow(() => "Загрузка линии", () => route.Utilization * ObjectiveFocusZoom, UiKit.Heat(route.Utilization)));
-        _rightContent.AddChild(BoundScoreRow(() => "Состояние", () => route.Condition, UiKit.Heat(1f - route.Condition / ObjectiveFocusZoom)));
+        _rightContent.AddChild(BoundScoreRow(() => "Загрузка линии", () => route.Utilization * 100f, UiKit.Heat(route.Utilization)));
+        _rightContent.AddChild(BoundScoreRow(() => "Состояние", () => route.Condition, UiKit.Heat(1f - route.Condition / 100f)));
 
         if (!online)
         {

@@ -204,7 +204,7 @@ public partial class GameRoot
                     $" {NetworkSimulation.FormatNumber((long)Math.Round(pipeline.RevisionVerified))} / " +
                     $"{NetworkSimulation.FormatNumber((long)Math.Round(pipeline.NextMandateRequirement))} проверок",
                 () => pipeline.NextMandateRequirement <= 0.0
-                    ? ObjectiveFocusZoom
+                    ? 100f
                     : (float)(Math.Clamp(
                         pipeline.RevisionVerified / pipeline.NextMandateRequirement,
                         0.0,

@@ -30,7 +30,7 @@ public partial class GameRoot : Node
         tags.AddChild(Tag(_network.IsNodeOperational(node.SettlementIndex) ? "В СЕТИ" : "ВНЕ МАРШРУТА", _network.IsNodeOperational(node.SettlementIndex) ? UiKit.Green : UiKit.Amber));
         _rightContent.AddChild(tags);
         _rightContent.AddChild(BoundScoreRow(() => defense.IsRecovering ? $"Очистка · {defense.RecoveryHours:0.0} ч" : "Компрометация", () => defense.Compromise, defense.Compromise >= 65f ? UiKit.Threat : UiKit.Amber));
-        _rightContent.AddChild(BoundFactRow("Ёмкость", () => $"{_network.GetNodeCapacity(node) / Math.Max(1f, _network.GetNodeDemand(node)) * ObjectiveFocusZoom:0}% спроса"));
+        _rightContent.AddChild(BoundFactRow("Ёмкость", () => $"{_network.GetNodeCapacity(node) / Math.Max(1f, _network.GetNodeDemand(node)) * 100f:0}% спроса"));
         _rightContent.AddChild(BoundFactRow("Транзит", () => defense.Isolated ? "заблокирован" : (defense.Sandboxed ? "ограничен · исходящий риск ×0,25" : "разрешён")));
         long protectCost = _network.GetDefenseProtectionCost(node.SettlementIndex);
         var protectButton = new Button { Text = defense.Protected ? "ЗАЩИТНЫЙ КОНТУР УСТАНОВЛЕН" : $"ЗАЩИТИТЬ УЗЕЛ · {NetworkSimulation.FormatNumber(protectCost)} ₽" };

@@ -171,7 +171,7 @@ public partial class GameRoot
 		header.AddChild(percent);
 		vbox.AddChild(header);
 		var bar = MetricBar(value(), color);
-		BindRightMetric(() => bar.Value = Mathf.Clamp(value(), 0f, ObjectiveFocusZoom));
+		BindRightMetric(() => bar.Value = Mathf.Clamp(value(), 0f, 100f));
 		vbox.AddChild(bar);
 		return vbox;
 	}
@@ -224,7 +224,7 @@ public partial class GameRoot
 
 	private static ProgressBar MetricBar(float value, Color color)
 	{
-		var bar = new ProgressBar { MinValue = 0, MaxValue = 100, Value = Mathf.Clamp(value, 0f, ObjectiveFocusZoom), ShowPercentage = false, CustomMinimumSize = new Vector2(0, 6) };
+		var bar = new ProgressBar { MinValue = 0, MaxValue = 100, Value = Mathf.Clamp(value, 0f, 100f), ShowPercentage = false, CustomMinimumSize = new Vector2(0, 6) };
 		bar.AddThemeStyleboxOverride("background", UiKit.Box(UiKit.Background, UiKit.Border, 3, 0, 0f));
 		bar.AddThemeStyleboxOverride("fill", UiKit.Box(color, color, 3, 0, 0f));
 		return bar;
