@@ -438,7 +438,7 @@ public partial class GameRoot : Node
         _zoomLabel = UiKit.Caps(FormatMapZoom(_map.Zoom), 9, UiKit.Cyan);
         _zoomLabel.HorizontalAlignment = HorizontalAlignment.Center;
         _zoomLabel.CustomMinimumSize = new Vector2(44, 20);
-        _zoomLabel.TooltipText = $"Текущий масштаб · максимум ×{ObjectiveFocusZoom:0}";
+        _zoomLabel.TooltipText = $"Текущий масштаб · максимум ×{NetworkMapView.MaximumZoom:0}";
         column.AddChild(_zoomLabel);
         _map.ZoomChanged += zoom => _zoomLabel.Text = FormatMapZoom(zoom);
 
