@@ -123,7 +123,7 @@ public partial class GameRoot : Node
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Поиск
+    // Search
     // ──────────────────────────────────────────────────────────────
     private Control BuildSearchBar()
     {
@@ -176,7 +176,7 @@ public partial class GameRoot : Node
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Полоса задач
+    // Objective strip
     // ──────────────────────────────────────────────────────────────
     private Control BuildObjectiveStrip()
     {
@@ -289,25 +289,25 @@ public partial class GameRoot : Node
 
     private void ApplyObjectiveLayout()
     {
-        float width = _objectiveCollapsed ? 132f : 400f;
-        float height = _objectiveCollapsed ? 46f : 190f;
-        float top = -16f - height / 2f;
-        float bottom = -16f + height / 2f;
-        _objectivePanel.OffsetLeft = 18;
+        float width = _objectiveCollapsed ? UiLayout.TutorialCollapsedWidth : UiLayout.TutorialWidth;
+        float height = _objectiveCollapsed ? UiLayout.TutorialCollapsedHeight : UiLayout.TutorialHeight;
+        float top = UiLayout.TutorialCenterOffsetY - height / 2f;
+        float bottom = UiLayout.TutorialCenterOffsetY + height / 2f;
+        _objectivePanel.OffsetLeft = UiLayout.TutorialLeft;
         _objectivePanel.OffsetTop = top;
-        _objectivePanel.OffsetRight = 18 + width;
+        _objectivePanel.OffsetRight = UiLayout.TutorialLeft + width;
         _objectivePanel.OffsetBottom = bottom;
 
         if (_toast is null)
             return;
-        _toast.OffsetLeft = 18;
-        _toast.OffsetTop = bottom + 24;
-        _toast.OffsetRight = 418;
-        _toast.OffsetBottom = bottom + 24 + 82;
+        _toast.OffsetLeft = UiLayout.ScreenMargin;
+        _toast.OffsetTop = bottom + UiLayout.NoticeGap;
+        _toast.OffsetRight = UiLayout.ScreenMargin + UiLayout.NoticeWidth;
+        _toast.OffsetBottom = bottom + UiLayout.NoticeGap + UiLayout.NoticeHeight;
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Правый выдвижной дроворд
+    // Right drawer
     // ──────────────────────────────────────────────────────────────
     private Control BuildRightDock()
     {
@@ -325,8 +325,8 @@ public partial class GameRoot : Node
             ZIndex = 1
         };
         _rightDrawer.SetAnchorsPreset(Control.LayoutPreset.RightWide);
-        _rightDrawer.OffsetLeft = -528;
-        _rightDrawer.OffsetRight = -88;
+        _rightDrawer.OffsetLeft = -(UiLayout.RightTabRailWidth + UiLayout.RightDrawerGap + UiLayout.RightDrawerWidth);
+        _rightDrawer.OffsetRight = -(UiLayout.RightTabRailWidth + UiLayout.RightDrawerGap);
         _rightDrawer.OffsetTop = 0;
         _rightDrawer.OffsetBottom = 0;
         _rightDrawer.AddThemeStyleboxOverride("panel", UiKit.Box(
@@ -434,7 +434,7 @@ public partial class GameRoot : Node
         tabs.MouseFilter = Control.MouseFilterEnum.Stop;
         tabs.ZIndex = 2;
         tabs.SetAnchorsPreset(Control.LayoutPreset.RightWide);
-        tabs.OffsetLeft = -80;
+        tabs.OffsetLeft = -UiLayout.RightTabRailWidth;
         tabs.OffsetRight = 0;
         tabs.OffsetTop = 0;
         tabs.OffsetBottom = 0;

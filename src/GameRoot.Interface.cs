@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Godot;
 
 namespace AnonymousNet;
@@ -311,9 +310,9 @@ public partial class GameRoot : Node
 
         var topBar = BuildTopBar();
         topBar.SetAnchorsPreset(Control.LayoutPreset.TopWide);
-        topBar.OffsetLeft = 18;
+        topBar.OffsetLeft = UiLayout.ScreenMargin;
         topBar.OffsetTop = 14;
-        topBar.OffsetRight = -18;
+        topBar.OffsetRight = -UiLayout.ScreenMargin;
         topBar.OffsetBottom = 84;
         _hud.AddChild(topBar);
 
@@ -344,8 +343,8 @@ public partial class GameRoot : Node
         _rightDock.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _rightDock.OffsetLeft = 0;
         _rightDock.OffsetTop = 96;
-        _rightDock.OffsetRight = -18;
-        _rightDock.OffsetBottom = -18;
+        _rightDock.OffsetRight = -UiLayout.ScreenMargin;
+        _rightDock.OffsetBottom = -UiLayout.ScreenMargin;
         _hud.AddChild(_rightDock);
         SetRightDrawerOpen(false);
 

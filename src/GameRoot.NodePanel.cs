@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Linq;
-using AnonymousNet;
 using SizeFlags = Godot.Control.SizeFlags;
 
 namespace AnonymousNet;

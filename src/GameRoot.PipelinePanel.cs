@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Godot;
-using static AnonymousNet.UiKit;
-using FileAccess = Godot.FileAccess;
 
 namespace AnonymousNet;
 

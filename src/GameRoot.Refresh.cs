@@ -1,6 +1,4 @@
 using System;
-using System.Text.Json;
-using System.Runtime.CompilerServices;
 using Godot;
 using System.Linq;
 
@@ -16,8 +14,8 @@ namespace AnonymousNet
             _toast.ZIndex = 80;
             _toast.MouseFilter = Control.MouseFilterEnum.Ignore;
             _toast.SetAnchorsPreset(Control.LayoutPreset.CenterLeft);
-            _toast.OffsetLeft = 18; _toast.OffsetTop = top + 24;
-            _toast.OffsetRight = 418; _toast.OffsetBottom = top + 24 + 82;
+            _toast.OffsetLeft = UiLayout.ScreenMargin; _toast.OffsetTop = top + UiLayout.NoticeGap;
+            _toast.OffsetRight = UiLayout.ScreenMargin + UiLayout.NoticeWidth; _toast.OffsetBottom = top + UiLayout.NoticeGap + UiLayout.NoticeHeight;
             _toast.AddThemeStyleboxOverride("panel", UiKit.Box(new Color(UiKit.Surface, 0.97f), new Color(UiKit.Cyan, 0.64f), 7, 1, 11));
 
             var column = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
