@@ -123,7 +123,7 @@ public enum RestrictionMeasure
     /// <summary>Numeric base address and prefix; hosting overlap amplifies collateral weighting.</summary>
     IpPrefix,
 
-    /// <summary>Search-result visibility action used by the Maps/search end-to-end scenario.</summary>
+    /// <summary>Search-result visibility action.</summary>
     SearchDelisting
 }
 
@@ -218,7 +218,7 @@ public enum PipelineStageKind
     Remediation
 }
 
-/// <summary>Every non-Alpha unlock represented in the research graph.</summary>
+/// <summary>Every unlock represented in the research graph.</summary>
 public enum ResearchTech
 {
     ElectronicRegistry,

@@ -298,8 +298,8 @@ public sealed class NetworkSimulation
             return false;
         }
         int step = _commissioningStep;
-        double dosage = step switch { 0 => 3.0, 1 => 6.0, _ => 12.0 };
-        Pipeline.InjectSyntheticSignals(dosage);
+        double syntheticSignals = step switch { 0 => 3.0, 1 => 6.0, _ => 12.0 };
+        Pipeline.InjectSyntheticSignals(syntheticSignals);
         _commissioningStep++;
         if (IsCommissioned)
         {
@@ -309,7 +309,7 @@ public sealed class NetworkSimulation
         }
         else
         {
-            AddEvent(step == 0 ? "Приёмник откалиброван" : "Тестовый маршрут запущен", $"В локальный контур передано {dosage:0} синтетических сигналов. Следующий шаг откроется после независимой проверки.", "neutral");
+            AddEvent(step == 0 ? "Приёмник откалиброван" : "Тестовый маршрут запущен", $"В локальный контур передано {syntheticSignals:0} синтетических сигналов. Следующий шаг откроется после независимой проверки.", "neutral");
         }
         RecalculateRates();
         Save();
@@ -881,7 +881,7 @@ public sealed class NetworkSimulation
 
     public long GetDefenseRecoveryCost(int settlementIndex)
     {
-        if (!Nodes.TryGetValue(settlementIndex, out var node) ||
+        if (!Nodes.TryGetValue(settlementIndex, out _) ||
             Defense.GetNodeState(settlementIndex) is not { } state) return long.MaxValue;
         var settlement = Database.Settlements[settlementIndex];
         long cost = RoundMoney(2500.0 + state.Compromise * 95.0 +
@@ -1366,8 +1366,8 @@ public sealed class NetworkSimulation
         float distance = Database.Settlements[fromIndex].Position
             .DistanceTo(Database.Settlements[toIndex].Position);
         float latency = 5f + distance * 55f;
-        float doctrine = 1f + GetUpgradeLevel(NetworkUpgrade.Routing) * 0.08f;
-        return latency / doctrine;
+        float routingFactor = 1f + GetUpgradeLevel(NetworkUpgrade.Routing) * 0.08f;
+        return latency / routingFactor;
     }
 
     public RouteKind GetRecommendedRouteKind(int fromIndex, int toIndex) => RouteKind.FiberMainline;
@@ -1936,7 +1936,7 @@ public sealed class NetworkSimulation
             }
         }
 
-        float deliveredHops = 0f;
+        float deliveredDemand = 0f;
         if (root >= 0 && pathTrees.Count > 0)
         {
             var routesById = Routes.ToDictionary(route => route.Id);
@@ -1955,7 +1955,7 @@ public sealed class NetworkSimulation
                     childList.Add(child);
                 }
 
-                var hopsFromRoot = new Dictionary<int, float> { [root] = 1f };
+                var supplyFromRoot = new Dictionary<int, float> { [root] = 1f };
                 var hopCount = new Dictionary<int, int> { [root] = 0 };
                 var pending = new Queue<int>();
                 pending.Enqueue(root);
@@ -1965,13 +1965,13 @@ public sealed class NetworkSimulation
                     foreach (int child in childList)
                     {
                         long routeId = tree[child].RouteId;
-                        float parentSupply = hopsFromRoot[parent];
+                        float parentSupply = supplyFromRoot[parent];
                         float hopQuality = 0f;
                         if (routesById.TryGetValue(routeId, out var route))
                             hopQuality = route.FlowRate <= 0f
                                 ? 1f
                                 : Mathf.Clamp(route.Capacity / route.FlowRate, 0f, 1f);
-                        hopsFromRoot[child] = Math.Min(parentSupply, hopQuality);
+                        supplyFromRoot[child] = Math.Min(parentSupply, hopQuality);
                         hopCount[child] = hopCount.GetValueOrDefault(parent) + 1;
                         pending.Enqueue(child);
                     }
@@ -1982,13 +1982,13 @@ public sealed class NetworkSimulation
                     int index = pair.Key;
                     var installedNode = pair.Value;
                     float demand = nodeDemand.GetValueOrDefault(index);
-                    if (!IsNodeOperational(index) || !hopsFromRoot.TryGetValue(index, out var supply)) continue;
+                    if (!IsNodeOperational(index) || !supplyFromRoot.TryGetValue(index, out var supply)) continue;
                     float localQuality = demand <= 0f ? 1f : Mathf.Clamp(GetNodeCapacity(installedNode) / demand, 0f, 1f);
                     int hops = hopCount.GetValueOrDefault(index);
                     float routingPrecision = Mathf.Pow(
                         Math.Min(0.9995f, 0.995f + GetUpgradeLevel(NetworkUpgrade.Routing) * 0.0007f),
                         hops);
-                    deliveredHops += demand * pathWeight * localQuality * supply * routingPrecision;
+                    deliveredDemand += demand * pathWeight * localQuality * supply * routingPrecision;
                 }
             }
         }
@@ -2010,7 +2010,7 @@ public sealed class NetworkSimulation
 
         float demandMultiplier = 1f + GetUpgradeLevel(NetworkUpgrade.EdgeCompute) * 0.018f;
         DemandRate = totalDemand;
-        PacketRate = Math.Min(totalDemand, deliveredHops * demandMultiplier);
+        PacketRate = Math.Min(totalDemand, deliveredDemand * demandMultiplier);
         DropPercent = totalDemand <= 1f ? 0f : Mathf.Clamp((totalDemand - PacketRate) / totalDemand * 100f, 0f, 100f);
         ActiveLinks = Routes
             .Where(IsRouteOperational)
@@ -2120,14 +2120,14 @@ public sealed class NetworkSimulation
         });
         double scaleMonthly = (nodeBase + connectedPopulationBase) *
                                (1.0 + Pipeline.MandateLevel * 0.35);
-        double perfectionMonthly = Math.Max(
+        double qualityFundingPerHour = Math.Max(
             0.0,
             baseMonthly * quality * RatingFundingMultiplier / 24.0);
         double scaleQuality = Math.Clamp(0.55 + quality * 0.45, 0.65, 1.10);
         NetworkScaleFundingPerHour = Math.Max(
             0.0,
             scaleMonthly * scaleQuality * RatingFundingMultiplier / 24.0);
-        ServiceFundingPerHour = perfectionMonthly + NetworkScaleFundingPerHour;
+        ServiceFundingPerHour = qualityFundingPerHour + NetworkScaleFundingPerHour;
         PilotSubsidyPerHour = Pipeline.MandateLevel == 0
             ? 80.0 * Math.Clamp(1.0 - Coverage / 20.0, 0.0, 1.0)
             : 0.0;
@@ -2426,20 +2426,19 @@ public sealed class NetworkSimulation
             : parentIndex;
         long cost = GetConnectionCost(settlementIndex, supplierIndex);
         if (!Spend(cost)) return false;
-        int previousNodeIndex = supplierIndex;
         Nodes[settlementIndex] = new InstalledNode { SettlementIndex = settlementIndex };
         ConnectedSettlements.Add(settlementIndex);
         Defense.SynchronizeNodes(Nodes.Keys);
         NetworkRoute? route = null;
-        if (previousNodeIndex >= 0 && previousNodeIndex != settlementIndex)
+        if (supplierIndex >= 0 && supplierIndex != settlementIndex)
         {
-            route = CreateRoute(previousNodeIndex, settlementIndex, RouteKind.FiberMainline);
+            route = CreateRoute(supplierIndex, settlementIndex, RouteKind.FiberMainline);
             Routes.Add(route);
         }
         var settlement = Database.Settlements[settlementIndex];
         AddEvent(automatic ? $"Автоматически подключён: {settlement.Name}" : $"Подключён узел: {settlement.Name}",
             route != null
-                ? $"{GeoDatabase.KindName(settlement.Kind)} вошёл в сеть через {RouteKindName(route.Kind).ToLowerInvariant()} от узла {Database.Settlements[previousNodeIndex].Name}; передача пакетов запущена."
+                ? $"{GeoDatabase.KindName(settlement.Kind)} вошёл в сеть через {RouteKindName(route.Kind).ToLowerInvariant()} от узла {Database.Settlements[supplierIndex].Name}; передача пакетов запущена."
                 : $"{GeoDatabase.KindName(settlement.Kind)} вошёл в сеть как первый опорный узел.", "good");
         CheckStoryMilestone(settlementIndex);
         RebuildLinks();
@@ -2689,10 +2688,9 @@ public sealed class NetworkSimulation
             pilotIndex = Enumerable.Range(0, Database.Count).OrderBy(index => Database.Settlements[index].Position
                 .DistanceSquaredTo(new Vector2(0.18f, 0.38f))).FirstOrDefault(-1);
         if (pilotIndex < 0) return new Dictionary<int, InstalledNode>();
-        int routerIndex = pilotIndex;
         return new Dictionary<int, InstalledNode>
         {
-            [routerIndex] = new InstalledNode { SettlementIndex = pilotIndex, Level = 1, Relay = false, EdgeCache = false }
+            [pilotIndex] = new InstalledNode { SettlementIndex = pilotIndex, Level = 1, Relay = false, EdgeCache = false }
         };
     }
 
@@ -3040,7 +3038,6 @@ public sealed class NetworkSimulation
 
     private NetworkObjectiveSnapshot BuildOnboardingObjective()
     {
-        int step = _onboardingStep;
         var definition = _onboardingStep switch
         {
             0 => (Title: "УСТРАНИТЬ ПЕРВОЕ УЗКОЕ МЕСТО",
@@ -3065,7 +3062,7 @@ public sealed class NetworkSimulation
                   Target: 1.0)
         };
         long reward = OnboardingRewards[Math.Clamp(_onboardingStep, 0, OnboardingRewards.Length - 1)];
-        string unit = step is 1 or 3 ? " узл." : _onboardingStep == 4 ? " колец" : " ур.";
+        string unit = _onboardingStep is 1 or 3 ? " узл." : _onboardingStep == 4 ? " колец" : " ур.";
         return new NetworkObjectiveSnapshot(
             NetworkObjectiveKind.Bootstrap,
             definition.Title,

@@ -158,7 +158,7 @@ public sealed class DefenseSimulation
             _stepAccumulator -= FixedStepHours;
             if (HasActiveIncident)
             {
-                AdvanceIncidentStep(0.25f, networkNodes, routes, database, monitoringLevel, currentPacketRate);
+                AdvanceIncidentStep((float)FixedStepHours, networkNodes, routes, database, monitoringLevel, currentPacketRate);
                 changed = true;
                 continue;
             }
@@ -233,8 +233,8 @@ public sealed class DefenseSimulation
     {
         var node = Nodes.GetValueOrDefault(settlementIndex);
         if (node is null || !node.Isolated || node.IsRecovering || node.Compromise < InfectionThreshold) return false;
-        float severityMultiplier = Incident?.SignatureDeployed == true ? 0.5f : 1f;
-        node.RecoveryHours = (3f + node.Compromise / 18f) * severityMultiplier;
+        float recoveryMultiplier = Incident?.SignatureDeployed == true ? 0.5f : 1f;
+        node.RecoveryHours = (3f + node.Compromise / 18f) * recoveryMultiplier;
         Revision++;
         return true;
     }
