@@ -15,22 +15,22 @@ public sealed partial class NetworkMapView : Control
     private const double DetailFrameInterval = 1.0 / 60.0;
     private const double OverviewFrameInterval = 1.0 / 30.0;
 
-    public event System.Action<int>? SettlementSelected;
-    public event System.Action<long>? RouteSelected;
-    public event System.Action<float>? ZoomChanged;
+    public event Action<int>? SettlementSelected;
+    public event Action<long>? RouteSelected;
+    public event Action<float>? ZoomChanged;
 
-private readonly System.Collections.Generic.List<int> _visible = new();
-private readonly System.Collections.Generic.HashSet<int> _visibleSet = new();
-private readonly System.Collections.Generic.HashSet<int> _suggestedExpansion = new();
-private readonly System.Collections.Generic.List<int> _labelOrder = new();
-private readonly System.Collections.Generic.List<PacketVisual> _packets = new();
-private readonly System.Collections.Generic.List<float> _packetLinkCumulativeWeights = new();
-private readonly System.Collections.Generic.Dictionary<long, NetworkRoute> _routeById = new();
-private readonly System.Collections.Generic.List<Rect2> _occupiedLabelAreas = new();
-private readonly System.Collections.Generic.List<Vector2[]> _screenOutline = new();
-private readonly System.Collections.Generic.List<Vector2[]> _screenOutlineClosed = new();
-private readonly Color[] _outlineFillColors = new Color[1];
-private bool[] _fillablePolygons = System.Array.Empty<bool>();
+    private readonly List<int> _visible = new();
+    private readonly HashSet<int> _visibleSet = new();
+    private readonly HashSet<int> _suggestedExpansion = new();
+    private readonly List<int> _labelOrder = new();
+    private readonly List<PacketVisual> _packets = new();
+    private readonly List<float> _packetLinkCumulativeWeights = new();
+    private readonly Dictionary<long, NetworkRoute> _routeById = new();
+    private readonly List<Rect2> _occupiedLabelAreas = new();
+    private readonly List<Vector2[]> _screenOutline = new();
+    private readonly List<Vector2[]> _screenOutlineClosed = new();
+    private readonly Color[] _outlineFillColors = new Color[1];
+    private bool[] _fillablePolygons = Array.Empty<bool>();
 
     private GeoDatabase? _database;
     private NetworkSimulation? _simulation;
@@ -50,8 +50,8 @@ private bool[] _fillablePolygons = System.Array.Empty<bool>();
     private int _packetLinkCount = -1;
     private int _packetDropBucket = -1;
     private int _packetFlowBucket = -1;
-        private int _packetThreatBucket = -1;
-        private int _routeFlowSignature = int.MinValue;
+    private int _packetThreatBucket = -1;
+    private int _routeFlowSignature = int.MinValue;
     private float _packetTotalWeight = 0f;
     private long _bottleneckRouteId = 0;
     private int _lastNodeCount = -1, _lastOnboardingStep = -1, _lastRouteCount = -1;
@@ -627,8 +627,8 @@ public override void _Process(double delta)
 
         while (_screenOutline.Count < _database.Outline.Count)
         {
-            _screenOutline.Add(System.Array.Empty<Vector2>());
-            _screenOutlineClosed.Add(System.Array.Empty<Vector2>());
+            _screenOutline.Add(Array.Empty<Vector2>());
+            _screenOutlineClosed.Add(Array.Empty<Vector2>());
         }
 
         for (int polygonIndex = 0; polygonIndex < _database.Outline.Count; polygonIndex++)
@@ -651,7 +651,7 @@ public override void _Process(double delta)
             }
             if (transformed.Length > 0)
             {
-                System.Array.Copy(transformed, closed, transformed.Length);
+                Array.Copy(transformed, closed, transformed.Length);
                 closed[^1] = transformed[0];
             }
         }
@@ -1700,21 +1700,19 @@ public override void _Process(double delta)
     private float GetSettlementRadius(GeoSettlement settlement, InstalledNode? node)
     {
         float population = Mathf.Clamp((Log10(Mathf.Max(1f, settlement.Population)) - 0.7f) / 6.4f, 0f, 1f);
-        float systemGrowth = Mathf.Clamp((_zoom - 1f) / 29.0f, 0f, 1f);
-        float effectiveZoom = _zoom;
-        float baseWidth = Mathf.Lerp(1.65f, 5.8f, population) *
-            Mathf.Lerp(0.88f, 1.22f, systemGrowth);
+        float zoomGrowth = Mathf.Clamp((_zoom - 1f) / 29.0f, 0f, 1f);
+        float baseRadius = Mathf.Lerp(1.65f, 5.8f, population) *
+            Mathf.Lerp(0.88f, 1.22f, zoomGrowth);
         if (node is null)
-            return baseWidth;
-        if (effectiveZoom < 3f)
+            return baseRadius;
+        if (_zoom < 3f)
             return Mathf.Lerp(1.15f, 2.65f, population);
 
         // Installed relays grow with their level, so a highly upgraded location is identifiable at a glance
         // without needing to inspect the inspector panel.
-        float installedBase = Mathf.Max(
-            baseWidth + 0.9f,
+        return Mathf.Max(
+            baseRadius + 0.9f,
             Mathf.Clamp(4.1f + node.Level * 0.62f, 4.7f, 8f));
-        return installedBase;
     }
 
     private void OnSimulationUpdated()

@@ -31,7 +31,7 @@ public static class UiKit
 
     public static StyleBoxFlat Box(Color? background = null, Color? border = null, int radius = 7, int width = 1, float padding = 12)
     {
-        var style = new StyleBoxFlat
+        return new StyleBoxFlat
         {
             BgColor = background ?? Surface,
             BorderColor = border ?? Border,
@@ -48,7 +48,6 @@ public static class UiKit
             ContentMarginTop = padding,
             ContentMarginBottom = padding
         };
-        return style;
     }
 
     public static Label Label(string text, int size = 16, Color? color = null)
