@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Godot;
 
 namespace AnonymousNet;
@@ -19,8 +20,7 @@ public partial class GameRoot : Node
                 network.Budget != 67 || network.IsCommissioned || network.OnboardingStep != 0)
                 throw new InvalidOperationException("new game is not a true one-node cold start");
             CompleteOpeningForSmoke(network);
-            var expectedRoute = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(
-                network.Routes, network.GetRouteUpgradeCost));
+            var expectedRoute = network.Routes.OrderBy(network.GetRouteUpgradeCost).First();
             network.SelectRoute(expectedRoute.Id);
             if (!network.UpgradeSelectedRoute())
                 throw new InvalidOperationException("route upgrade failed before save");
@@ -40,8 +40,7 @@ public partial class GameRoot : Node
                     out _);
                 bool hasDefense = roundTripDoc.RootElement.TryGetProperty("Defense", out _);
                 bool hasNames = roundTripDoc.RootElement.TryGetProperty("CustomSettlementNames",
-                    out var savedNames) && System.Linq.Enumerable.Any(
-                        savedNames.EnumerateObject());
+                    out var savedNames) && savedNames.EnumerateObject().Any();
                 if (saveVersion != 8 ||
                     saveRouteCount != network.Routes.Count || !hasMandateClock ||
                     !hasDefense || !hasNames)
@@ -51,7 +50,7 @@ public partial class GameRoot : Node
             var reloaded = new NetworkSimulation(_database, path);
             if (!reloaded.Load())
                 throw new InvalidOperationException("v8 route save was rejected");
-            var restored = System.Linq.Enumerable.FirstOrDefault(reloaded.Routes,
+            var restored = reloaded.Routes.FirstOrDefault(
                 route => route.Id == expectedRoute.Id) ??
                 throw new InvalidOperationException("selected route ID was not restored");
             if (reloaded.Routes.Count != network.Routes.Count ||
@@ -67,7 +66,7 @@ public partial class GameRoot : Node
                 reloaded.CommissioningStep != network.CommissioningStep ||
                 reloaded.OnboardingStep != network.OnboardingStep ||
                 Math.Abs(reloaded.MandateStableHours - network.MandateStableHours) > 0.001)
-                throw new InvalidOperationException("objective director changed during v6 round-trip");
+                throw new InvalidOperationException("objective director changed during v8 round-trip");
 
             var unlockRoot = System.Text.Json.Nodes.JsonNode.Parse(
                 json)?.AsObject() ??
@@ -108,7 +107,7 @@ public partial class GameRoot : Node
             var recoverable = new NetworkSimulation(_database, path);
             if (!recoverable.Load())
                 throw new InvalidOperationException("emergency recovery fixture was rejected");
-            var damaged = System.Linq.Enumerable.First(recoverable.Routes,
+            var damaged = recoverable.Routes.First(
                 route => !route.Online);
             recoverable.SelectRoute(damaged.Id);
             if (!recoverable.CanEmergencyRestoreSelectedRoute ||
@@ -149,8 +148,7 @@ public partial class GameRoot : Node
                 !migratedSave.IsCommissioned ||
                 !migratedSave.OnboardingComplete ||
                 migratedSave.Routes.Count != network.Routes.Count ||
-                System.Linq.Enumerable.Any(System.Linq.Enumerable.Zip(
-                    migratedSave.Routes, network.Routes),
+                migratedSave.Routes.Zip(network.Routes).Any(
                     pair => pair.First.Level <= pair.Second.Level))
                 throw new InvalidOperationException("v5 balance migration did not preserve the old network");
             GD.Print("[route-save-smoke] PASS version=8 routes=" +

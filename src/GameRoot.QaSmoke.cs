@@ -46,7 +46,7 @@ public partial class GameRoot : Node
             {
                 throw new InvalidOperationException("permanent infrastructure expenses were reintroduced");
             }
-            var (openingReservePressure, spillRouteReservePressure) =
+            var (spilloverPrimaryRate, spilloverBackupRate) =
                 VerifyReserveSpillover(_database);
             CompleteOpeningForSmoke(_network);
             float openingPressure = _network.MaximumRouteUtilization;
@@ -169,7 +169,7 @@ public partial class GameRoot : Node
             if (_network.NetFundingPerHour <= 0.0)
             {
                 throw new InvalidOperationException(
-                    "release balance trace ended with a non-positive hourly balance: " +
+                    "balance trace ended with a non-positive hourly balance: " +
                     $"service={_network.ServiceFundingPerHour:0}/h subsidy={_network.PilotSubsidyPerHour:0}/h " +
                     $"opex={_network.OperatingCostPerHour:0}/h net={_network.NetFundingPerHour:0}/h");
             }
@@ -180,7 +180,7 @@ public partial class GameRoot : Node
                 throw new InvalidOperationException("route solver produced a non-finite metric");
             }
 
-            // Finish within the release campaign's fifteen-minute ceiling.
+            // Play on to victory within the fifteen-minute target.
             int winGuard = 0;
             bool autodeploymentRushTested = false;
             while (!_network.HasWon && _network.Day <= 76 && winGuard++ < 8000)
@@ -222,11 +222,11 @@ public partial class GameRoot : Node
             }
 
             double beforeInterval = _network.AutoDeploymentIntervalHours;
-            double beforeBudget = _network.Pipeline.ValidatedData;
+            double beforeData = _network.Pipeline.ValidatedData;
             double upgradeCost = _network.GetAutoDeploymentUpgradeCost();
             if (!_network.UpgradeAutoDeployment() || _network.AutoDeploymentLevel != 2 ||
                 _network.AutoDeploymentIntervalHours >= beforeInterval ||
-                Math.Abs(_network.Pipeline.ValidatedData - (beforeBudget - upgradeCost)) > 0.01)
+                Math.Abs(_network.Pipeline.ValidatedData - (beforeData - upgradeCost)) > 0.01)
             {
                 throw new InvalidOperationException("upgradeable automatic deployment cooldown is incorrect");
             }
@@ -261,16 +261,16 @@ public partial class GameRoot : Node
             _network.SelectSettlement(removable);
             long refund = _network.GetNodeRemovalRefund(removable);
             int nodeCount = _network.Nodes.Count;
-            int routeCount2 = _network.Routes.Count;
+            int routeCountBefore = _network.Routes.Count;
             int attached = _network.Routes.Count(route => route.FromIndex == removable || route.ToIndex == removable);
             long budgetBefore = _network.Budget;
             if (refund <= 0L || !_network.RemoveSelectedNode() || _network.Nodes.Count != nodeCount - 1 ||
-                _network.Routes.Count != routeCount2 - attached || _network.Budget != budgetBefore + refund)
+                _network.Routes.Count != routeCountBefore - attached || _network.Budget != budgetBefore + refund)
             {
                 throw new InvalidOperationException(
                     $"node decommissioning mismatch: refund={refund} " +
                     $"nodes={nodeCount}->{_network.Nodes.Count} " +
-                    $"routes={routeCount2}->{_network.Routes.Count} expected-={attached} " +
+                    $"routes={routeCountBefore}->{_network.Routes.Count} expected-={attached} " +
                     $"budget={budgetBefore}->{_network.Budget}");
             }
 
@@ -284,7 +284,7 @@ public partial class GameRoot : Node
                 $"autonode=+{_network.Nodes.Values.Sum(node => node.Level - 1) - nodeUpgradeGradeBefore} " +
                 $"net={_network.NetFundingPerHour:0}/h victory-day={_network.VictoryDay} " +
                 $"paid-growth=ok " +
-                $"spillover={openingReservePressure:0.0}->{spillRouteReservePressure:0.0}");
+                $"spillover={spilloverPrimaryRate:0.0}->{spilloverBackupRate:0.0}");
             return 0;
         }
         catch (Exception error)
