@@ -40,7 +40,7 @@ public partial class GameRoot : Node
             : string.Empty;
         _scaleAlertButton.Visible = _network.CanAdvanceMandate;
         _scaleAlertButton.TooltipText = _network.CanAdvanceMandate
-            ? $"Доступен следующий масштаб · ЛКМ открыть"
+            ? "Доступен следующий масштаб · ЛКМ открыть"
             : string.Empty;
         int loadedRoutes = _network.Routes.Count(route =>
             _network.IsRouteOperational(route) && route.Utilization >= 0.82f);

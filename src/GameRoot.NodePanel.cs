@@ -128,16 +128,16 @@ public partial class GameRoot : Node
         {
             long cost = _network.GetConnectionCost(_network.SelectedIndex);
             int parentIndex = _network.GetExpansionParentIndex(_network.SelectedIndex);
-            bool canReachUndercut = parentIndex >= 0;
-            string parentName = canReachUndercut ? DatabaseName(parentIndex) : string.Empty;
+            bool canReach = parentIndex >= 0;
+            string parentName = canReach ? DatabaseName(parentIndex) : string.Empty;
             var guidance = UiKit.Label(
-                canReachUndercut ? $"Соседняя связь ведёт от узла «{parentName}». После подключения этот пункт откроет следующий пояс ближайших соседей." : "Этот пункт пока не соседствует с вашей сетью. Подключайте янтарные точки по видимым линиям, пока ветвь не дойдёт сюда.",
+                canReach ? $"Соседняя связь ведёт от узла «{parentName}». После подключения этот пункт откроет следующий пояс ближайших соседей." : "Этот пункт пока не соседствует с вашей сетью. Подключайте янтарные точки по видимым линиям, пока ветвь не дойдёт сюда.",
                 13,
                 UiKit.Muted);
             guidance.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             _rightContent.AddChild(guidance);
-            var activate = new Button { Text = canReachUndercut ? "Вырастить узел · " + NetworkSimulation.FormatNumber(cost) + " ₽" : "ФРОНТ ЕЩЁ НЕ ДОШЁЛ" };
-            activate.Disabled = !canReachUndercut || _network.Budget < cost;
+            var activate = new Button { Text = canReach ? "Вырастить узел · " + NetworkSimulation.FormatNumber(cost) + " ₽" : "ФРОНТ ЕЩЁ НЕ ДОШЁЛ" };
+            activate.Disabled = !canReach || _network.Budget < cost;
             UiKit.SkinButton(activate, true);
             activate.Pressed += () => _network.ConnectSelected();
             BindButtonState(

@@ -46,8 +46,8 @@ namespace AnonymousNet
             if (_map == null) return;
             _timeLabel.Text = $"д.{_network.Day:00} · {(int)_network.Hour:00}:{(int)((_network.Hour % 1f) * 60):00}";
             double budgetFlow = _network.NetFundingPerHour;
-            string signedFlow = budgetFlow >= 0 ? "+" : "−";
-            _budgetLabel.Text = $"{NetworkSimulation.FormatNumber(_network.Budget)} ₽ · {signedFlow}{NetworkSimulation.FormatNumber((long)Math.Round(Math.Abs(budgetFlow)))}/ч";
+            string flowSign = budgetFlow >= 0 ? "+" : "−";
+            _budgetLabel.Text = $"{NetworkSimulation.FormatNumber(_network.Budget)} ₽ · {flowSign}{NetworkSimulation.FormatNumber((long)Math.Round(Math.Abs(budgetFlow)))}/ч";
             float displayedPacketRate = _network.IsCommissioned ? _network.PacketRate : 0;
             _rateLabel.Text = NetworkSimulation.FormatBitRateFromPacketsPerHour(displayedPacketRate);
             _coverageLabel.Text = $"{_network.Coverage:0.0}%";

@@ -147,9 +147,9 @@ public partial class GameRoot
             row.AddChild(name);
             row.AddChild(Tag(owned ? "ГОТОВО" : NetworkSimulation.FormatFlow(cost, ""), owned ? UiKit.Green : UiKit.Cyan));
             box.AddChild(row);
-            var describtion = UiKit.Label(IncrementalSimulation.GetResearchDescription(tech), 10, UiKit.Muted);
-            describtion.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-            box.AddChild(describtion);
+            var description = UiKit.Label(IncrementalSimulation.GetResearchDescription(tech), 10, UiKit.Muted);
+            description.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+            box.AddChild(description);
             var researchButton = new Button { Text = owned ? "Исследование внедрено" : "Исследовать · " + NetworkSimulation.FormatFlow(cost, "") + " данных", Disabled = owned || !pipeline.CanResearch(tech) };
             UiKit.SkinButton(researchButton, !owned && pipeline.CanResearch(tech), false, true);
             var captured = tech;
@@ -206,7 +206,7 @@ public partial class GameRoot
     {
         var pipeline = _network.Pipeline;
         var unlocked = _network.AutoDeploymentUnlocked;
-        var maxed = _network.AutoDeploymentLevel >= 5;
+        var maxed = _network.AutoDeploymentLevel >= NetworkSimulation.MaximumAutoDeploymentLevel;
         var box = new VBoxContainer();
         box.AddThemeConstantOverride("separation", 6);
         var row = new HBoxContainer();
@@ -217,7 +217,7 @@ public partial class GameRoot
         box.AddChild(row);
         var levels = new HBoxContainer();
         levels.AddThemeConstantOverride("separation", 5);
-        for (var level = 1; level <= 5; level++)
+        for (var level = 1; level <= NetworkSimulation.MaximumAutoDeploymentLevel; level++)
         {
             var cell = UiKit.Caps(level <= _network.AutoDeploymentLevel ? "●" : "○", 12, level <= _network.AutoDeploymentLevel ? UiKit.Green : UiKit.Border);
             cell.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
@@ -242,8 +242,8 @@ public partial class GameRoot
         BindButtonState(button, () =>
         {
             var currentCost = _network.GetAutoDeploymentUpgradeCost();
-            return !_network.AutoDeploymentUnlocked || _network.AutoDeploymentLevel >= 5 || pipeline.ValidatedData + 0.0001 < currentCost;
-        }, () => _network.AutoDeploymentUnlocked ? _network.AutoDeploymentLevel < 5 ? $"Ускорить до ур. {_network.AutoDeploymentLevel + 1} · {NetworkSimulation.FormatFlow(_network.GetAutoDeploymentUpgradeCost(), "")} данных" : "Максимальная скорость роста" : "Нужно исследование ниже");
+            return !_network.AutoDeploymentUnlocked || _network.AutoDeploymentLevel >= NetworkSimulation.MaximumAutoDeploymentLevel || pipeline.ValidatedData + 0.0001 < currentCost;
+        }, () => _network.AutoDeploymentUnlocked ? _network.AutoDeploymentLevel < NetworkSimulation.MaximumAutoDeploymentLevel ? $"Ускорить до ур. {_network.AutoDeploymentLevel + 1} · {NetworkSimulation.FormatFlow(_network.GetAutoDeploymentUpgradeCost(), "")} данных" : "Максимальная скорость роста" : "Нужно исследование ниже");
         box.AddChild(button);
         if (unlocked && _network.Nodes.Count < _database.Count)
         {

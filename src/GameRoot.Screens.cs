@@ -464,7 +464,7 @@ public partial class GameRoot : Node
         string text,
         string footer,
         Action onClosed,
-        string portraitPath = "res://assets/characters/anon.png")
+        string portraitPath = DefaultPortraitPath)
     {
         CloseModal();
         _characterDialogueActive = true;
