@@ -131,7 +131,7 @@ public sealed class DefenseSimulation
         int containedAfterThisIncident = ContainedIncidents + (incident.Phase == DefenseIncidentPhase.Contained ? 0 : 1);
         if (incident.Training && containedAfterThisIncident > 1) return 0;
         float retained = incident.MeasuredHours > 0.0001 ? AverageRetainedFlow : GetRetainedFlowPercent(currentPacketRate);
-        long baseReward = incident.Training ? 8000L : 10000L + ContainedIncidents * 2500L;
+        long baseReward = incident.Training ? 8000L : 10000L + (containedAfterThisIncident - 1) * 2500L;
         long flowReward = (long)Math.Round(retained / 100f * 30000f);
         long promptReward = (long)Math.Round(Godot.Mathf.Clamp((36f - (float)incident.AgeHours) / 24f, 0f, 1f) * 20000f);
         long signatureReward = incident.SignatureDeployed ? 10000L : 0L;
@@ -142,7 +142,11 @@ public sealed class DefenseSimulation
     public bool Advance(double simulatedHours, bool unlocked, IReadOnlyDictionary<int, InstalledNode> networkNodes, IReadOnlyList<NetworkRoute> routes, GeoDatabase database, int monitoringLevel, float currentPacketRate)
     {
         bool changed = SyncNodes(networkNodes.Keys);
-        if (!unlocked || networkNodes.Count < 3) return changed;
+        if (!unlocked || networkNodes.Count < 3)
+        {
+            if (changed) Revision++;
+            return changed;
+        }
         if (!_wasUnlocked)
         {
             _wasUnlocked = true;

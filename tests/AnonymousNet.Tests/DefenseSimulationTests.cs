@@ -36,6 +36,9 @@ public class DefenseSimulationTests
     [Fact]
     public void ExerciseSpreadsAlongRoutesUnlessTheSourceIsIsolated()
     {
+        long revision = _defense.Revision;
+        _defense.Advance(1, false, _nodes, _routes, _database, 0, 100f);
+        Assert.True(_defense.Revision > revision);
         Assert.False(_defense.ProtectNode(-5));
         Assert.True(_defense.StartExercise(_nodes, _database, 100f));
         Assert.False(_defense.StartExercise(_nodes, _database, 100f));
@@ -74,6 +77,19 @@ public class DefenseSimulationTests
         Assert.Equal(DefenseIncidentPhase.Contained, _defense.Incident!.Phase);
         Assert.Equal(0, _defense.CompromisedCount);
         Assert.Equal(1, _defense.ContainedIncidents);
+
+        for (int hour = 0; hour < 48 && !_defense.HasActiveIncident; hour++) Advance(1);
+        Assert.False(_defense.Incident!.Training);
+        long projected = 0;
+        for (int step = 0; step < 400 && _defense.HasActiveIncident; step++)
+        {
+            foreach (int index in _nodes.Keys) _defense.SandboxNode(index);
+            _defense.DeploySignature();
+            projected = _defense.GetProjectedReward(100f);
+            _defense.Advance(0.25, true, _nodes, _routes, _database, 0, 100f);
+        }
+        Assert.Equal(2, _defense.ContainedIncidents);
+        Assert.InRange(_defense.Incident.FinalReward - projected, -500, 500);
     }
 
     [Fact]
