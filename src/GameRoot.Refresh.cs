@@ -86,7 +86,8 @@ namespace AnonymousNet
                 Button button = pair.Value;
                 bool selected = _activeTab == tab;
                 button.Disabled = tab == PanelTab.Development && !_network.OnboardingComplete;
-                button.TooltipText = button.Disabled ? "Откроется после завершения вводного развития" : button.TooltipText;
+                button.TooltipText = button.Disabled ? "Откроется после завершения вводного развития"
+                    : tab == PanelTab.Development ? "Исследования и инфраструктура · повторный клик сворачивает" : button.TooltipText;
                 button.AddThemeColorOverride("font_color", selected ? UiKit.Cyan : UiKit.Muted);
                 button.AddThemeStyleboxOverride("normal", UiKit.Box(selected ? new Color("#142c34") : UiKit.Surface, selected ? UiKit.Cyan : UiKit.Border, 5, 1, 7));
             }

@@ -309,7 +309,7 @@ public partial class GameRoot : Node
                     _network.Save();
                     ShowToast("Сохранено", "Состояние контура записано локально.");
                 }),
-                new ModalAction("Как играть", false, ShowHelpScreen),
+                new ModalAction("Как играть", false, () => ShowHelpScreen(previousSpeed)),
                 new ModalAction("Выйти из игры", false, ExitGame)
             ],
             "WASD карта · 1–4 скорость · Space пауза · F поиск · Tab панели · F11 полный экран · Esc меню");
@@ -591,10 +591,10 @@ public partial class GameRoot : Node
         portrait.OffsetBottom = 0f;
     }
 
-    private void ShowHelpScreen()
+    private void ShowHelpScreen(int speedToResume = -1)
     {
         bool running = _started;
-        int previousSpeed = _network.Speed;
+        int previousSpeed = speedToResume < 0 ? _network.Speed : speedToResume;
         if (running)
         {
             _network.SetSpeed(0);

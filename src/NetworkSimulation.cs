@@ -352,8 +352,8 @@ public sealed class NetworkSimulation
         UpdateObjective(stepHours);
         ApplyContinuousFunding(stepHours);
 
-        double incomingPackets = PacketRate * simulatedHours;
-        double lostPackets = Math.Max(0.0, DemandRate - PacketRate) * simulatedHours;
+        double incomingPackets = PacketRate * stepHours;
+        double lostPackets = Math.Max(0.0, DemandRate - PacketRate) * stepHours;
         DeliveredPackets += (long)incomingPackets;
         DroppedPackets += (long)lostPackets;
         DataUnits += incomingPackets / 1000000.0;

@@ -376,7 +376,11 @@ public sealed class RegulatorySimulation
                 if (item is null) continue;
                 importedOperators.Add(FromSave(item, importedOperators.Count));
             }
-            if (importedOperators.Count == 0) return Fail("В сохранении нет синтетических операторов.");
+            if (importedOperators.Count == 0)
+            {
+                StartNew(day, hour);
+                return Fail("В сохранении нет синтетических операторов.");
+            }
             Cases = [.. importedCases.OrderBy(value => value.Stage == RegulatoryCaseStage.Closed).ThenByDescending(value => value.UpdatedAt).Take(MaximumStoredCases)];
             Operators = [.. importedOperators.Take(20)];
             NormalizeOperatorShares();
@@ -781,7 +785,7 @@ public sealed class RegulatorySimulation
         string value = resource.Trim();
         if (Uri.TryCreate(value, UriKind.Absolute, out Uri? uri)) value = uri.Host;
         else value = value.Split('/', '\\', ':')[0];
-        return !value.Contains('.') && (value.StartsWith("case-", StringComparison.OrdinalIgnoreCase) || value.StartsWith("operator-", StringComparison.OrdinalIgnoreCase));
+        return !resource.Contains('.') && (value.StartsWith("case-", StringComparison.OrdinalIgnoreCase) || value.StartsWith("operator-", StringComparison.OrdinalIgnoreCase));
     }
 
     private static RegulatoryCaseSave ToSave(RegulatoryCase value) => new()

@@ -89,6 +89,12 @@ public class GameInterfaceJobTests
         game.Press("Вернуться");
         Assert.Null(game.Field<Control>("_modal"));
         Assert.Equal(1, game.Network.Speed);
+        game.Commission();
+        game.Press("×3");
+        game.Key(Key.Escape);
+        game.Press("Как играть");
+        game.Press("Вернуться к сети");
+        Assert.Equal(3, game.Network.Speed);
         game.Key(Key.Escape);
         game.Press("Выйти из игры");
         Assert.Equal(0, game.Tree.ExitCode());
@@ -248,6 +254,7 @@ public class GameInterfaceJobTests
         game.Key(Key.Escape);
         Assert.DoesNotContain("КОНВЕЙЕР ПОТОКА", game.Texts());
         game.CompleteOpening();
+        Assert.StartsWith("Исследования", game.Buttons("РОСТ").Single().TooltipText);
         game.Press("РОСТ");
         game.Step(10);
         Assert.Contains("РАЗВИТИЕ КОНТУРА", game.Texts());

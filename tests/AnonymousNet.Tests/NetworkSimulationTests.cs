@@ -63,6 +63,9 @@ public sealed class NetworkSimulationTests : IDisposable
         Assert.Equal(0, sim.Pipeline.LifetimeSignals);
 
         Commission(sim);
+        (long delivered, float rate) = (sim.DeliveredPackets, sim.PacketRate);
+        sim.Advance(1.0); // a quarter of a game hour at ×1
+        Assert.InRange(sim.DeliveredPackets - delivered, rate * 0.25 * 0.9, rate * 0.25 * 1.1);
         sim.SetSpeed(3);
         Assert.Equal(3, sim.Speed);
     }
