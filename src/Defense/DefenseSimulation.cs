@@ -141,12 +141,8 @@ public sealed class DefenseSimulation
 
     public bool Advance(double simulatedHours, bool unlocked, IReadOnlyDictionary<int, InstalledNode> networkNodes, IReadOnlyList<NetworkRoute> routes, GeoDatabase database, int monitoringLevel, float currentPacketRate)
     {
-        bool changed = SyncNodes(networkNodes.Keys);
-        if (!unlocked || networkNodes.Count < 3)
-        {
-            if (changed) Revision++;
-            return changed;
-        }
+        bool changed = SynchronizeNodes(networkNodes.Keys);
+        if (!unlocked || networkNodes.Count < 3) return changed;
         if (!_wasUnlocked)
         {
             _wasUnlocked = true;
